@@ -1,0 +1,421 @@
+// Stand-in for Microsoft SQL Server (stubs/SqlServer): runs one batch or RPC, statement by
+// statement, and writes its answer as TDS tokens.
+using System.Globalization;
+using Microsoft.Data.Sqlite;
+using Microsoft.SqlServer.TransactSql.ScriptDom;
+
+namespace TalriVia.SqlServerStandin;
+
+sealed class Yurutucu
+{
+    readonly Oturum _o;
+    readonly Sunucu _s;
+    readonly TdsYanit _y;
+    readonly Dictionary<string, (SqlTip Tip, object Deger)> _p;
+    readonly byte _done;
+    readonly HashSet<string> _doldurulacak = new(StringComparer.OrdinalIgnoreCase);
+
+    public Yurutucu(Oturum o, TdsYanit y, Dictionary<string, (SqlTip, object)> parametreler, byte done)
+    {
+        _o = o;
+        _s = o.Sunucu;
+        _y = y;
+        _p = parametreler ?? new Dictionary<string, (SqlTip, object)>(StringComparer.OrdinalIgnoreCase);
+        _done = done;
+    }
+
+    public static string Tirnak(string ad) => "\"" + ad.Replace("\"", "\"\"") + "\"";
+
+    public void Calistir(string sql)
+    {
+        try
+        {
+            Parti(sql);
+        }
+        catch (SqlHatasi h) { _y.Mesaj(true, h.No, 1, h.Sinif, h.Message, Environment.MachineName); }
+        catch (Exception e)
+        {
+            _y.Mesaj(true, 50000, 1, 16, e.Message, Environment.MachineName);
+        }
+        if (_done == 0xFD) _y.Bitti((ushort)(_y.HataVar ? 0x02 : 0), 0, 0);
+        else if (_y.HataVar) _y.Bitti(0x02, 0, 0, _done);
+    }
+
+    void Parti(string sql)
+    {
+        var agac = new TSql160Parser(true).Parse(new StringReader(sql), out var hatalar);
+        if (hatalar.Count > 0) throw new SqlHatasi(102, hatalar[0].Message);
+        foreach (var parti in ((TSqlScript)agac).Batches)
+            foreach (var d in parti.Statements) Deyim(d);
+    }
+
+    void Bitti(ushort komut, long? satir = null)
+    {
+        if (satir != null) _o.SonSatirSayisi = (int)satir.Value;
+        _y.Bitti((ushort)(0x01 | (satir != null ? 0x10 : 0)), komut, satir ?? 0, _done);
+    }
+
+    void Deyim(TSqlStatement d)
+    {
+        switch (d)
+        {
+            case SelectStatement s when s.Into == null:
+                {
+                    var c = new Ceviri(this);
+                    string sql = c.Sorgu(s.QueryExpression, null, out var kolonlar);
+                    Sonuc(sql, kolonlar);
+                    break;
+                }
+            case PrintStatement p:
+                {
+                    object v = Skaler(p.Expression, out _);
+                    _y.Mesaj(false, 0, 1, 0, Convert.ToString(v, CultureInfo.InvariantCulture), Environment.MachineName);
+                    break;
+                }
+            case UseStatement u:
+                {
+                    var vt = _s.BulGerekli(u.DatabaseName.Value);
+                    _y.Ortam(1, vt.Ad, _o.Vt.Ad);
+                    _o.Vt = vt;
+                    break;
+                }
+            case PredicateSetStatement ps:
+                if (ps.Options.HasFlag(SetOptions.FmtOnly)) _o.FmtOnly = ps.IsOn;
+                break;
+            case SetOnOffStatement or SetRowCountStatement or SetTransactionIsolationLevelStatement:
+                break;
+            case DeclareVariableStatement dv:
+                foreach (var e in dv.Declarations)
+                {
+                    var t = TipCoz(e.DataType);
+                    _p[e.VariableName.Value] = (t, e.Value == null ? null : Degerler.Donustur(Skaler(e.Value, out _), t));
+                }
+                break;
+            case SetVariableStatement sv:
+                {
+                    var t = DegiskenTipi(sv.Variable.Name);
+                    _p[sv.Variable.Name] = (t, Degerler.Donustur(Skaler(sv.Expression, out _), t));
+                    break;
+                }
+            case IfStatement i:
+                {
+                    var c = new Ceviri(this);
+                    object v = Calistir1("SELECT CASE WHEN " + c.Kosul(i.Predicate, new Kapsam()) + " THEN 1 ELSE 0 END");
+                    var dal = Convert.ToInt64(v) == 1 ? i.ThenStatement : i.ElseStatement;
+                    if (dal != null) Deyim(dal);
+                    break;
+                }
+            case BeginEndBlockStatement b:
+                foreach (var x in b.StatementList.Statements) Deyim(x);
+                break;
+            case ExecuteStatement e:
+                Yurut(e.ExecuteSpecification.ExecutableEntity);
+                break;
+            case CreateDatabaseStatement c:
+                VtOlustur(c);
+                Bitti(0);
+                break;
+            case DropDatabaseStatement dd:
+                foreach (var ad in dd.Databases) VtSil(ad.Value);
+                Bitti(0);
+                break;
+            case AlterDatabaseSetStatement a:
+                VtDegistir(a);
+                Bitti(0);
+                break;
+            case KillStatement k:
+                Kill(Convert.ToInt32(Skaler(k.Parameter, out _)));
+                Bitti(0);
+                break;
+            default:
+                if (!DigerDeyim(d)) throw Ceviri.Desteklenmiyor(d);
+                break;
+        }
+    }
+
+    bool DigerDeyim(TSqlStatement d) => false;
+
+    void Yurut(ExecutableEntity e)
+    {
+        if (e is ExecutableStringList l)
+        {
+            string metin = string.Concat(l.Strings.Select(s => s is StringLiteral sl ? sl.Value : Convert.ToString(_p[((VariableReference)s).Name].Deger)));
+            new Yurutucu(_o, _y, _p, _done).Parti(metin);
+            return;
+        }
+        var p = (ExecutableProcedureReference)e;
+        string ad = p.ProcedureReference.ProcedureReference.Name.BaseIdentifier.Value.ToLowerInvariant();
+        var parametreler = p.Parameters.Select((x, i) => (x.Variable?.Name ?? "@" + i, (SqlTip)null, Skaler(x.ParameterValue, out _))).ToList();
+        Yordam(ad, parametreler);
+    }
+
+    /// <summary>A system procedure called by RPC or EXEC.</summary>
+    public void Yordam(string ad, List<(string Ad, SqlTip Tip, object Deger)> parametreler)
+    {
+        try
+        {
+            object P(string n, int i) => (parametreler.FirstOrDefault(x => string.Equals(x.Ad, n, StringComparison.OrdinalIgnoreCase)).Deger) ?? (parametreler.Count > i && parametreler[i].Ad.StartsWith("@" + i) ? parametreler[i].Deger : null);
+            switch (ad)
+            {
+                case "sp_detach_db":
+                    {
+                        var vt = _s.BulGerekli(Convert.ToString(P("@dbname", 0)));
+                        if (vt.Id <= 4) throw new SqlHatasi(7940, "System databases master, model, msdb, and tempdb cannot be detached.");
+                        if (_s.VtOturumlari(vt).Any()) throw new SqlHatasi(3703, "Cannot detach the database '" + vt.Ad + "' because it is currently in use.");
+                        _s.Ayir(vt);
+                        break;
+                    }
+                default:
+                    if (!DigerYordam(ad, parametreler)) throw new SqlHatasi(2812, "Could not find stored procedure '" + ad + "'.");
+                    break;
+            }
+        }
+        catch (SqlHatasi h) { _y.Mesaj(true, h.No, 1, h.Sinif, h.Message, Environment.MachineName); }
+    }
+
+    bool DigerYordam(string ad, List<(string Ad, SqlTip Tip, object Deger)> parametreler) => false;
+
+    // ---------- databases ----------
+
+    void VtOlustur(CreateDatabaseStatement c)
+    {
+        string ad = c.DatabaseName.Value;
+        if (c.AttachMode == AttachMode.None)
+        {
+            _s.Olustur(ad, c.Collation?.Value);
+            return;
+        }
+        var dosyalar = c.FileGroups.SelectMany(g => g.FileDeclarations).Concat(c.LogOn)
+            .Select(f => f.Options.OfType<FileNameFileDeclarationOption>().First().OSFileName.Value).ToList();
+        _s.Ekle(ad, dosyalar, c.AttachMode != AttachMode.Attach);
+    }
+
+    void VtSil(string ad)
+    {
+        var vt = _s.Bul(ad) ?? throw new SqlHatasi(3701, "Cannot drop the database '" + ad + "', because it does not exist or you do not have permission.");
+        if (vt.Id <= 4) throw new SqlHatasi(3708, "Cannot drop the database '" + vt.Ad + "' because it is a system database.");
+        if (_s.VtOturumlari(vt).Any()) throw new SqlHatasi(3702, "Cannot drop database \"" + vt.Ad + "\" because it is currently in use.");
+        _s.Sil(vt);
+    }
+
+    /// <summary>Ends the other sessions in a database, as WITH ROLLBACK IMMEDIATE does.</summary>
+    void Kov(Vt vt, bool hemen)
+    {
+        var digerleri = _s.VtOturumlari(vt).Where(x => x != _o).ToList();
+        if (digerleri.Count > 0 && !hemen)
+            throw new SqlHatasi(5070, "Database state cannot be changed while other users are using the database '" + vt.Ad + "'");
+        foreach (var x in digerleri) { x.Kes(); x.BaglantiyiBirak(); }
+    }
+
+    void VtDegistir(AlterDatabaseSetStatement a)
+    {
+        var vt = a.UseCurrent ? _o.Vt : _s.BulGerekli(a.DatabaseName.Value);
+        bool hemen = a.Termination != null;
+        foreach (var s in a.Options)
+        {
+            switch (s)
+            {
+                case RecoveryDatabaseOption r:
+                    vt.Kurtarma = r.Value switch { RecoveryDatabaseOptionKind.Simple => "SIMPLE", RecoveryDatabaseOptionKind.BulkLogged => "BULK_LOGGED", _ => "FULL" };
+                    break;
+                case LiteralDatabaseOption u when u.OptionKind == DatabaseOptionKind.CompatibilityLevel:
+                    {
+                        int n = int.Parse(u.Value.Value);
+                        if (n is < 100 or > 160 || n % 10 != 0) throw new SqlHatasi(15048, "Valid values of the database compatibility level are 100, 110, 120, 130, 140, 150, or 160.");
+                        vt.Uyumluluk = n;
+                        break;
+                    }
+                default:
+                    switch (s.OptionKind)
+                    {
+                        case DatabaseOptionKind.SingleUser: Kov(vt, hemen); vt.Erisim = "SINGLE_USER"; break;
+                        case DatabaseOptionKind.RestrictedUser: vt.Erisim = "RESTRICTED_USER"; break;
+                        case DatabaseOptionKind.MultiUser: vt.Erisim = "MULTI_USER"; break;
+                        case DatabaseOptionKind.Offline: Kov(vt, hemen); vt.Durum = "OFFLINE"; break;
+                        case DatabaseOptionKind.Online: vt.Durum = "ONLINE"; break;
+                    }
+                    break;
+            }
+        }
+        _s.Kaydet();
+    }
+
+    void Kill(int id)
+    {
+        if (id == _o.Id) throw new SqlHatasi(6104, "Cannot use KILL to kill your own process.");
+        Oturum x;
+        lock (_s.Oturumlar) x = _s.Oturumlar.FirstOrDefault(o => o.Id == id);
+        if (x == null) throw new SqlHatasi(6106, "Process ID " + id + " is not an active process ID.");
+        x.Kes();
+        x.BaglantiyiBirak();
+    }
+
+    // ---------- queries ----------
+
+    /// <summary>Resolves a table or view name to its SQLite name and its typed columns.</summary>
+    public (string, List<Kolon>) TabloCoz(SchemaObjectName n)
+    {
+        string sema = n.SchemaIdentifier?.Value ?? "dbo", ad = n.BaseIdentifier.Value;
+        if (sema.Equals("sys", StringComparison.OrdinalIgnoreCase) && Katalog.SunucuGorunumleri.TryGetValue(ad, out var tanim))
+        {
+            string tam = "sys." + ad.ToLowerInvariant();
+            _doldurulacak.Add(tam);
+            return ("temp." + Tirnak(tam), Katalog.Kolonlar(tanim));
+        }
+        var vtTablo = VtTablosu(sema, ad);
+        if (vtTablo.Item1 != null) return vtTablo;
+        throw new SqlHatasi(208, "Invalid object name '" + (n.SchemaIdentifier == null ? ad : sema + "." + ad) + "'.");
+    }
+
+    (string, List<Kolon>) VtTablosu(string sema, string ad) => (null, null);
+
+    public SqlTip DegiskenTipi(string ad)
+    {
+        if (_p.TryGetValue(ad, out var p)) return p.Tip ?? Degerler.Tipi(p.Deger);
+        throw new SqlHatasi(137, "Must declare the scalar variable \"" + ad + "\".");
+    }
+
+    public string GenelDegisken(string ad, out SqlTip t)
+    {
+        switch (ad.ToUpperInvariant())
+        {
+            case "@@SPID": t = SqlTip.SmallInt; return _o.Id.ToString();
+            case "@@TRANCOUNT": case "@@ERROR": t = SqlTip.Int; return "0";
+            case "@@ROWCOUNT": t = SqlTip.Int; return _o.SonSatirSayisi.ToString();
+            case "@@SERVERNAME": t = SqlTip.SysName; return Ceviri.Metin(Environment.MachineName);
+            case "@@VERSION": t = SqlTip.Coz("nvarchar(300)"); return Ceviri.Metin("Microsoft SQL Server (" + Sunucu.Surum + ") - TalriVia stand-in, " + Sunucu.Edition);
+            case "@@IDENTITY": t = SqlTip.Coz("numeric(38,0)"); return "last_insert_rowid()";
+        }
+        throw new SqlHatasi(137, "Must declare the scalar variable \"" + ad + "\".");
+    }
+
+    public SqlTip TipCoz(DataTypeReference d)
+    {
+        if (d is SqlDataTypeReference s)
+            return SqlTip.Yap(s.SqlDataTypeOption.ToString().ToLowerInvariant(), s.Parameters.Select(p => p is MaxLiteral ? "max" : p.Value).ToArray());
+        var u = (UserDataTypeReference)d;
+        var t = KullaniciTipi(u.Name);
+        return t ?? SqlTip.Yap(u.Name.BaseIdentifier.Value.ToLowerInvariant(), u.Parameters.Select(p => p is MaxLiteral ? "max" : p.Value).ToArray());
+    }
+
+    SqlTip KullaniciTipi(SchemaObjectName ad) => null;
+
+    object Skaler(ScalarExpression e, out SqlTip t)
+    {
+        string sql = new Ceviri(this).Ifade(e, new Kapsam(), out t);
+        return Degerler.Donustur(Calistir1("SELECT " + sql), t);
+    }
+
+    SqliteCommand Komut(string sql)
+    {
+        var k = new SqliteCommand(sql, _o.Baglanti);
+        foreach (var ad in _doldurulacak) Katalog.SunucuGorunumuDoldur(_o, ad);
+        _doldurulacak.Clear();
+        foreach (var (ad, (_, deger)) in _p)
+            if (sql.Contains(ad, StringComparison.OrdinalIgnoreCase)) k.Parameters.AddWithValue(ad, Degerler.Depola(deger));
+        return k;
+    }
+
+    object Calistir1(string sql)
+    {
+        using var k = Komut(sql);
+        return k.ExecuteScalar();
+    }
+
+    int CalistirSayi(string sql)
+    {
+        using var k = Komut(sql);
+        return k.ExecuteNonQuery();
+    }
+
+    /// <summary>Runs a query in SQLite and sends its rows, each value in its column's SQL type.</summary>
+    void Sonuc(string sql, List<Kolon> kolonlar)
+    {
+        var satirlar = new List<object[]>();
+        if (!_o.FmtOnly)
+        {
+            using var k = Komut(sql);
+            using var r = k.ExecuteReader();
+            while (r.Read())
+            {
+                var s = new object[kolonlar.Count];
+                for (int i = 0; i < s.Length; i++) s[i] = Degerler.Donustur(r.IsDBNull(i) ? null : r.GetValue(i), kolonlar[i].Tip);
+                satirlar.Add(s);
+            }
+        }
+        _y.Kolonlar(kolonlar);
+        foreach (var s in satirlar) _y.Satir(kolonlar, s);
+        Bitti(0xC1, satirlar.Count);
+    }
+}
+
+/// <summary>Values between SQLite's storage and the SQL types.</summary>
+static class Degerler
+{
+    static readonly string[] TarihBicimleri = { "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-dd HH:mm", "yyyyMMdd", "yyyy-MM-dd HH:mm:ss.FFFFFFF zzz" };
+
+    /// <summary>A value read from SQLite (or a parameter) as the .NET kind of the SQL type.</summary>
+    public static object Donustur(object v, SqlTip t)
+    {
+        if (v == null || v is DBNull) return null;
+        var ic = CultureInfo.InvariantCulture;
+        switch (t.Ad)
+        {
+            case "int": case "bigint": case "smallint": case "tinyint":
+                {
+                    long l = v is string s ? long.Parse(s, ic) : v is double d ? (long)d : Convert.ToInt64(v, ic);
+                    return t.Ad == "int" ? (int)l : t.Ad == "smallint" ? (short)l : t.Ad == "tinyint" ? (byte)l : l;
+                }
+            case "bit": return v is string b ? b == "1" || b.Equals("true", StringComparison.OrdinalIgnoreCase) : Convert.ToDouble(v, ic) != 0;
+            case "decimal": case "numeric": return Math.Round(v is string ds ? decimal.Parse(ds, NumberStyles.Float, ic) : Convert.ToDecimal(v, ic), t.Olcek, MidpointRounding.AwayFromZero);
+            case "float": return Convert.ToDouble(v, ic);
+            case "real": return Convert.ToSingle(v, ic);
+            case "date": case "datetime": case "datetime2":
+                {
+                    var d = v is DateTime dt ? dt : v is DateTimeOffset dto ? dto.DateTime : DateTime.ParseExact(Convert.ToString(v, ic).Trim(), TarihBicimleri, ic, DateTimeStyles.None);
+                    return t.Ad == "date" ? d.Date : d;
+                }
+            case "time":
+                {
+                    if (v is TimeSpan ts) return ts;
+                    if (v is DateTime dt) return dt.TimeOfDay;
+                    string s = Convert.ToString(v, ic).Trim();
+                    return s.Length > 10 && s[4] == '-' ? DateTime.ParseExact(s, TarihBicimleri, ic).TimeOfDay : TimeSpan.Parse(s, ic);
+                }
+            case "datetimeoffset":
+                return v is DateTimeOffset o ? o : v is DateTime dt2 ? new DateTimeOffset(dt2, TimeSpan.Zero) : DateTimeOffset.Parse(Convert.ToString(v, ic), ic);
+            case "uniqueidentifier": return v is Guid g ? g : v is byte[] gb ? new Guid(gb) : Guid.Parse(Convert.ToString(v, ic));
+        }
+        if (t.Ikili) return v is byte[] by ? by : v is Guid g2 ? g2.ToByteArray() : System.Text.Encoding.UTF8.GetBytes(Convert.ToString(v, ic));
+        return Metin(v);
+    }
+
+    public static string Metin(object v) => v switch
+    {
+        string s => s,
+        double d => d.ToString("R", CultureInfo.InvariantCulture),
+        DateTime dt => dt.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture).TrimEnd('.'),
+        bool b => b ? "1" : "0",
+        _ => Convert.ToString(v, CultureInfo.InvariantCulture)
+    };
+
+    /// <summary>A .NET value in the form SQLite keeps it: dates as sortable text, GUIDs as text.</summary>
+    public static object Depola(object v) => v switch
+    {
+        null => DBNull.Value,
+        DateTime d => d.TimeOfDay == TimeSpan.Zero && d.Kind == DateTimeKind.Unspecified ? d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : d.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture),
+        DateTimeOffset o => o.ToString("yyyy-MM-dd HH:mm:ss.fffffff zzz", CultureInfo.InvariantCulture),
+        TimeSpan ts => ts.ToString("hh\\:mm\\:ss\\.fffffff", CultureInfo.InvariantCulture),
+        Guid g => g.ToString().ToUpperInvariant(),
+        decimal m => (double)m,
+        bool b => b ? 1 : 0,
+        _ => v
+    };
+
+    public static SqlTip Tipi(object v) => v switch
+    {
+        int => SqlTip.Int, long => SqlTip.BigInt, short => SqlTip.SmallInt, byte => SqlTip.TinyInt, bool => SqlTip.Bit,
+        double => SqlTip.Float, decimal => SqlTip.Coz("decimal(38,10)"), DateTime => SqlTip.Coz("datetime2(7)"), byte[] => SqlTip.Coz("varbinary(max)"),
+        Guid => SqlTip.Coz("uniqueidentifier"), _ => SqlTip.NVarCharMax
+    };
+}
