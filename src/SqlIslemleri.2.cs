@@ -483,7 +483,14 @@ ORDER BY d.name", c))
                 c.InfoMessage += (s, e) => { foreach (SqlError m in e.Errors) mesaj(m.Message); };
                 using (var k = new SqlCommand(sql, c) { CommandTimeout = 0 })
                 using (var da = new SqlDataAdapter(k))
+                {
+                    // Fill counts only the rows it loads, so the statements' own counts give the
+                    // affected rows when no result set comes back.
+                    int sayi = 0;
+                    k.StatementCompleted += (s, e) => sayi += e.RecordCount;
                     etkilenen = da.Fill(ds);
+                    if (ds.Tables.Count == 0) etkilenen = sayi;
+                }
             }
             return ds;
         }

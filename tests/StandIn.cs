@@ -1,8 +1,10 @@
 using System;
+using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -42,6 +44,18 @@ namespace TalriVia.SqlYonetici.Tests
         {
             var l = new System.Collections.Generic.List<string>(a) { "-S", Sunucu, "-U", "sa", "-P", Parola };
             return l.ToArray();
+        }
+
+        /// <summary>A new database made from ornek-vt.sql, run batch by batch as the Sorgu tab runs it.</summary>
+        public void OrnekVt(string ad, Action<DataSet> sonBatch = null)
+        {
+            var b = Baglanti();
+            SqlIslemleri.Olustur(b, ad, m => { });
+            string metin = File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(StandIn).Assembly.Location), "ornek-vt.sql"));
+            DataSet ds = null;
+            foreach (var parti in Regex.Split(metin, @"^GO\r?$", RegexOptions.Multiline))
+                if (parti.Trim().Length > 0) ds = SqlIslemleri.Sorgula(b, ad, parti, m => { }, out _);
+            sonBatch?.Invoke(ds);
         }
 
         public void Dispose()

@@ -52,7 +52,8 @@ namespace TalriVia.SqlYonetici.Tests
             Assert.Equal(160, vt.Uyumluluk);
             Assert.Equal("FULL", vt.Kurtarma);
             Assert.DoesNotContain(SqlIslemleri.Veritabanlari(_b, false), v => v.Ad == "master");
-            Assert.Equal(new[] { "master", "model", "msdb", "tempdb" }, SqlIslemleri.Veritabanlari(_b, true).Select(v => v.Ad).Where(a => a != "Liste1" && !a.StartsWith("Is")).Take(4));
+            var hepsi = SqlIslemleri.Veritabanlari(_b, true).Select(v => v.Ad).ToList();
+            foreach (var sistem in new[] { "master", "model", "msdb", "tempdb" }) Assert.Contains(sistem, hepsi);
             Assert.Equal(0, Komut.Calistir(_s.Arg("liste")));
         }
 

@@ -181,7 +181,7 @@ sealed class Ceviri
             if (bulunan.Count > 1) throw new SqlHatasi(209, "Ambiguous column name '" + ad + "'.");
             if (bulunan.Count == 1)
             {
-                sql = bulunan[0].Item1.Takma + "." + Yurutucu.Tirnak(bulunan[0].Item2.Ad);
+                sql = (bulunan[0].Item1.Takma == null ? "" : bulunan[0].Item1.Takma + ".") + Yurutucu.Tirnak(bulunan[0].Item2.Ad);
                 return bulunan[0].Item2;
             }
         }

@@ -16,6 +16,45 @@ static class Katalog
         ["dm_exec_sessions"] = "session_id smallint, login_time datetime, host_name nvarchar(128), program_name nvarchar(128), login_name nvarchar(128), status nvarchar(30), database_id smallint, is_user_process bit",
     };
 
+    /// <summary>A database's own catalog: name → (columns, and for a view its SELECT over the tables).</summary>
+    public static readonly Dictionary<string, (string Kolonlar, string Gorunum)> VtGorunumleri = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["schemas"] = ("name sysname, schema_id int, principal_id int", null),
+        ["objects"] = (Nesne, null),
+        ["tables"] = (Nesne, "type = 'U'"),
+        ["views"] = (Nesne, "type = 'V'"),
+        ["procedures"] = (Nesne, "type = 'P'"),
+        ["columns"] = ("object_id int, name sysname, column_id int, system_type_id tinyint, user_type_id int, max_length smallint, precision tinyint, scale tinyint, collation_name sysname, is_nullable bit, is_rowguidcol bit, is_identity bit, is_computed bit", null),
+        ["types"] = (Tip, null),
+        ["table_types"] = (Tip, "is_table_type = 1"),
+        ["identity_columns"] = ("object_id int, name sysname, column_id int, seed_value bigint, increment_value bigint, last_value bigint", null),
+        ["computed_columns"] = ("object_id int, name sysname, column_id int, definition nvarchar(max), is_persisted bit", null),
+        ["key_constraints"] = ("name sysname, object_id int, schema_id int, parent_object_id int, type char(2), type_desc nvarchar(60), unique_index_id int", null),
+        ["indexes"] = ("object_id int, name sysname, index_id int, type tinyint, type_desc nvarchar(60), is_unique bit, is_primary_key bit, is_unique_constraint bit, has_filter bit, filter_definition nvarchar(max), is_hypothetical bit", null),
+        ["index_columns"] = ("object_id int, index_id int, index_column_id int, column_id int, key_ordinal tinyint, is_descending_key bit, is_included_column bit", null),
+        ["default_constraints"] = ("name sysname, object_id int, schema_id int, parent_object_id int, type char(2), parent_column_id int, definition nvarchar(max)", null),
+        ["check_constraints"] = ("name sysname, object_id int, schema_id int, parent_object_id int, type char(2), definition nvarchar(max), is_disabled bit, is_not_trusted bit", null),
+        ["foreign_keys"] = ("name sysname, object_id int, schema_id int, parent_object_id int, type char(2), referenced_object_id int, is_disabled bit, is_not_trusted bit, delete_referential_action_desc nvarchar(60), update_referential_action_desc nvarchar(60)", null),
+        ["foreign_key_columns"] = ("constraint_object_id int, constraint_column_id int, parent_object_id int, parent_column_id int, referenced_object_id int, referenced_column_id int", null),
+        ["sql_modules"] = ("object_id int, definition nvarchar(max), uses_ansi_nulls bit, uses_quoted_identifier bit", null),
+        ["triggers"] = ("name sysname, object_id int, parent_id int, type char(2), is_disabled bit", null),
+        ["sequences"] = ("name sysname, object_id int, schema_id int, type char(2), user_type_id int, start_value bigint, increment bigint, minimum_value bigint, maximum_value bigint, is_cycling bit, current_value bigint", null),
+    };
+
+    const string Nesne = "name sysname, object_id int, principal_id int, schema_id int, parent_object_id int, type char(2), type_desc nvarchar(60), create_date datetime, modify_date datetime, is_ms_shipped bit";
+    const string Tip = "name sysname, system_type_id tinyint, user_type_id int, schema_id int, principal_id int, max_length smallint, precision tinyint, scale tinyint, collation_name sysname, is_nullable bit, is_user_defined bit, is_assembly_type bit, is_table_type bit, type_table_object_id int";
+
+    /// <summary>System types: name, system_type_id (= user_type_id), max_length, precision, scale.</summary>
+    public static readonly (string Ad, int Id, int Uzunluk, int Hassasiyet, int Olcek)[] SistemTipleri =
+    {
+        ("image", 34, 16, 0, 0), ("text", 35, 16, 0, 0), ("uniqueidentifier", 36, 16, 0, 0), ("date", 40, 3, 10, 0), ("time", 41, 5, 16, 7),
+        ("datetime2", 42, 8, 27, 7), ("datetimeoffset", 43, 10, 34, 7), ("tinyint", 48, 1, 3, 0), ("smallint", 52, 2, 5, 0), ("int", 56, 4, 10, 0),
+        ("smalldatetime", 58, 4, 16, 0), ("real", 59, 4, 24, 0), ("money", 60, 8, 19, 4), ("datetime", 61, 8, 23, 3), ("float", 62, 8, 53, 0),
+        ("sql_variant", 98, 8016, 0, 0), ("ntext", 99, 16, 0, 0), ("bit", 104, 1, 1, 0), ("decimal", 106, 17, 38, 38), ("numeric", 108, 17, 38, 38),
+        ("smallmoney", 122, 4, 10, 4), ("bigint", 127, 8, 19, 0), ("varbinary", 165, 8000, 0, 0), ("varchar", 167, 8000, 0, 0), ("binary", 173, 8000, 0, 0),
+        ("char", 175, 8000, 0, 0), ("timestamp", 189, 8, 0, 0), ("nvarchar", 231, 8000, 0, 0), ("nchar", 239, 8000, 0, 0), ("xml", 241, -1, 0, 0)
+    };
+
     public static List<Kolon> Kolonlar(string tanim) => tanim.Split(',').Select(p =>
     {
         var s = p.Trim();
@@ -27,10 +66,53 @@ static class Katalog
         "CREATE " + (gecici ? "TEMP " : "") + "TABLE IF NOT EXISTS " + Yurutucu.Tirnak(ad) + " (" +
         string.Join(", ", kolonlar.Select(k => Yurutucu.Tirnak(k.Ad) + " " + k.Tip.Yakinlik + (k.Tip.Metin ? " COLLATE NOCASE" : ""))) + ")";
 
-    /// <summary>Sets up a new or attached data file: the table of the database's own settings.</summary>
+    /// <summary>Sets up a new or attached data file: the catalog, the system types and schemas, and the table of the database's own settings.</summary>
     public static void Kur(SqliteConnection c)
     {
-        Calistir(c, "CREATE TABLE IF NOT EXISTS \"sys.$ozellik\" (ad TEXT PRIMARY KEY, deger TEXT)");
+        if (Skaler(c, "SELECT count(*) FROM sqlite_master WHERE name = 'sys.$ozellik'", null) is long n && n > 0) return;
+        Calistir(c, "CREATE TABLE \"sys.$ozellik\" (ad TEXT PRIMARY KEY, deger TEXT)");
+        foreach (var (ad, (kolonlar, gorunum)) in VtGorunumleri)
+            Calistir(c, gorunum == null ? TabloTanimi("sys." + ad, Kolonlar(kolonlar), false)
+                : "CREATE VIEW \"sys." + ad + "\" AS SELECT * FROM \"sys." + (gorunum.StartsWith("type") ? "objects" : "types") + "\" WHERE " + gorunum);
+        foreach (var (ad, id) in new[] { ("dbo", 1), ("guest", 2), ("INFORMATION_SCHEMA", 3), ("sys", 4) })
+            Ekle(c, "sys.schemas", ("name", ad), ("schema_id", id), ("principal_id", 1));
+        foreach (var t in SistemTipleri)
+            Ekle(c, "sys.types", ("name", t.Ad), ("system_type_id", t.Id), ("user_type_id", t.Id), ("schema_id", 4), ("max_length", t.Uzunluk), ("precision", t.Hassasiyet),
+                ("scale", t.Olcek), ("collation_name", t.Id is 35 or 99 or 167 or 175 or 231 or 239 ? Sunucu.Collation : null), ("is_nullable", 1), ("is_user_defined", 0), ("is_assembly_type", 0), ("is_table_type", 0));
+        Ekle(c, "sys.types", ("name", "sysname"), ("system_type_id", 231), ("user_type_id", 256), ("schema_id", 4), ("max_length", 256), ("precision", 0), ("scale", 0),
+            ("collation_name", Sunucu.Collation), ("is_nullable", 0), ("is_user_defined", 0), ("is_assembly_type", 0), ("is_table_type", 0));
+    }
+
+    public static void Ekle(SqliteConnection c, string tablo, params (string Ad, object Deger)[] d)
+    {
+        using var k = new SqliteCommand("INSERT INTO " + Yurutucu.Tirnak(tablo) + " (" + string.Join(", ", d.Select(x => Yurutucu.Tirnak(x.Ad))) + ") VALUES (" +
+            string.Join(", ", d.Select((_, i) => "@p" + i)) + ")", c);
+        for (int i = 0; i < d.Length; i++) k.Parameters.AddWithValue("@p" + i, d[i].Deger ?? DBNull.Value);
+        k.ExecuteNonQuery();
+    }
+
+    public static object Skaler(SqliteConnection c, string sql, params object[] p)
+    {
+        using var k = new SqliteCommand(sql, c);
+        for (int i = 0; p != null && i < p.Length; i++) k.Parameters.AddWithValue("@p" + i, p[i] ?? DBNull.Value);
+        var v = k.ExecuteScalar();
+        return v is DBNull ? null : v;
+    }
+
+    /// <summary>Splits a name such as [satis].[Siparis] into its schema (dbo when absent) and its name.</summary>
+    public static (string Sema, string Ad) AdCoz(string tam)
+    {
+        var parcalar = new List<string>();
+        var sb = new System.Text.StringBuilder();
+        for (int i = 0; i < tam.Length; i++)
+        {
+            char ch = tam[i];
+            if (ch == '[') { int j = i + 1; for (; j < tam.Length; j++) { if (tam[j] == ']') { if (j + 1 < tam.Length && tam[j + 1] == ']') { sb.Append(']'); j++; } else break; } else sb.Append(tam[j]); } i = j; }
+            else if (ch == '.') { parcalar.Add(sb.ToString()); sb.Clear(); }
+            else if (ch != '"') sb.Append(ch);
+        }
+        parcalar.Add(sb.ToString());
+        return (parcalar.Count > 1 ? parcalar[^2] : "dbo", parcalar[^1]);
     }
 
     public static List<(string, string)> Ozellikler(SqliteConnection c)
@@ -53,7 +135,7 @@ static class Katalog
         }
     }
 
-    static void Calistir(SqliteConnection c, string sql)
+    public static void Calistir(SqliteConnection c, string sql)
     {
         using var k = new SqliteCommand(sql, c);
         k.ExecuteNonQuery();
@@ -90,6 +172,16 @@ static class Katalog
         });
         c.CreateFunction("tsql_db_id", (string ad) => ad == null ? o.Vt.Id : s.Bul(ad)?.Id);
         c.CreateFunction("tsql_db_name", (long? id) => id == null ? o.Vt.Ad : s.Vtler.FirstOrDefault(v => v.Id == id)?.Ad);
+        c.CreateFunction("tsql_object_id", (string ad) =>
+        {
+            var (sema, n) = AdCoz(ad ?? "");
+            return Skaler(c, "SELECT o.object_id FROM \"sys.objects\" o JOIN \"sys.schemas\" s ON s.schema_id = o.schema_id WHERE s.name = @p0 AND o.name = @p1", sema, n);
+        });
+        c.CreateFunction("tsql_object_name", (long? id) => (string)Skaler(c, "SELECT name FROM \"sys.objects\" WHERE object_id = @p0", id));
+        c.CreateFunction("tsql_object_schema_name", (long? id) => (string)Skaler(c, "SELECT s.name FROM \"sys.objects\" o JOIN \"sys.schemas\" s ON s.schema_id = o.schema_id WHERE o.object_id = @p0", id));
+        c.CreateFunction("tsql_schema_name", (long? id) => (string)Skaler(c, "SELECT name FROM \"sys.schemas\" WHERE schema_id = @p0", id ?? 1));
+        c.CreateFunction("tsql_schema_id", (string ad) => Skaler(c, "SELECT schema_id FROM \"sys.schemas\" WHERE name = @p0", ad ?? "dbo"));
+        c.CreateFunction("tsql_type_name", (long? id) => (string)Skaler(c, "SELECT name FROM \"sys.types\" WHERE user_type_id = @p0", id));
         c.CreateFunction("tsql_newid", () => Guid.NewGuid().ToString().ToUpperInvariant(), false);
         c.CreateFunction("tsql_simdi", (string tur) => tur switch
         {

@@ -18,7 +18,8 @@ sealed class Oturum
     public string Program = "", Makine = "", Kullanici = "";
     public DateTime Giris = DateTime.Now;
     public int SonSatirSayisi;
-    public bool FmtOnly;
+    public bool FmtOnly, AnsiNulls = true, QuotedIdentifier = true;
+    public long? SonKimlik;
     /// <summary>The INSERT BULK that the next bulk-load message fills.</summary>
     public Func<Stream, TdsYanit, long> BekleyenToplu;
 

@@ -72,13 +72,28 @@ sealed class SqlTip
             case "time": case "datetime2": case "datetimeoffset":
                 {
                     byte o = (byte)Sayi(a0, 7);
-                    return new SqlTip { Ad = ad, Olcek = o, Uzunluk = ad == "time" ? 5 : ad == "datetime2" ? 8 : 10, Hassasiyet = (byte)(ad == "time" ? 8 + o : ad == "datetime2" ? 20 + o : 26 + o) };
+                    return new SqlTip { Ad = ad, Olcek = o, Uzunluk = ad == "time" ? 5 : ad == "datetime2" ? 8 : 10, Hassasiyet = (byte)((ad == "time" ? 8 : ad == "datetime2" ? 19 : 26) + o + (o > 0 ? 1 : 0)) };
                 }
             case "uniqueidentifier": return new SqlTip { Ad = ad, Uzunluk = 16 };
             case "timestamp": case "rowversion": return new SqlTip { Ad = "binary", Uzunluk = 8 };
             case "sql_variant": return new SqlTip { Ad = "nvarchar", Uzunluk = 8000 };
             default: return new SqlTip { Ad = "varbinary", Uzunluk = -1 };
         }
+    }
+
+    /// <summary>A column's type from the catalog: the system type's name with max_length, precision and scale.</summary>
+    public static SqlTip Katalogdan(string ad, int uzunluk, int hassasiyet, int olcek, string collation)
+    {
+        var t = ad switch
+        {
+            "nvarchar" or "nchar" => Coz(ad + "(" + (uzunluk < 0 ? "max" : (uzunluk / 2).ToString()) + ")"),
+            "varchar" or "char" or "varbinary" or "binary" => Coz(ad + "(" + (uzunluk < 0 ? "max" : uzunluk.ToString()) + ")"),
+            "decimal" or "numeric" => Coz(ad + "(" + hassasiyet + "," + olcek + ")"),
+            "time" or "datetime2" or "datetimeoffset" => Coz(ad + "(" + olcek + ")"),
+            _ => Coz(ad)
+        };
+        t.Collation = collation;
+        return t;
     }
 
     static int OndalikUzunluk(int h) => h <= 9 ? 5 : h <= 19 ? 9 : h <= 28 ? 13 : 17;
@@ -198,7 +213,7 @@ sealed class TdsYanit
         {
             W.Write(0);
             W.Write((ushort)(k.Null ? 0x09 : 0x08 | (k.Identity ? 0x10 : 0)));
-            TipYaz(W, k.Tip);
+            TipYaz(W, k.Tip, Sabit(k));
             BVarchar(W, k.Ad);
         }
     }
@@ -206,11 +221,20 @@ sealed class TdsYanit
     public void Satir(IReadOnlyList<Kolon> kolonlar, object[] degerler)
     {
         W.Write((byte)0xD1);
-        for (int i = 0; i < kolonlar.Count; i++) DegerYaz(W, kolonlar[i].Tip, degerler[i]);
+        for (int i = 0; i < kolonlar.Count; i++) DegerYaz(W, kolonlar[i].Tip, degerler[i], Sabit(kolonlar[i]));
     }
 
-    public static void TipYaz(BinaryWriter w, SqlTip t)
+    // A NOT NULL integer, bit, float or datetime column goes out as the fixed-length type, whose
+    // values carry no length byte, as SQL Server sends it; the client reads it so.
+    static bool Sabit(Kolon k) => !k.Null && (k.Tip.Tamsayi || k.Tip.Kayan || k.Tip.Ad is "bit" or "datetime");
+
+    public static void TipYaz(BinaryWriter w, SqlTip t, bool sabit = false)
     {
+        if (sabit)
+        {
+            w.Write((byte)(t.Ad switch { "tinyint" => 0x30, "smallint" => 0x34, "int" => 0x38, "bigint" => 0x7F, "bit" => 0x32, "real" => 0x3B, "float" => 0x3E, _ => 0x3D }));
+            return;
+        }
         switch (t.Ad)
         {
             case "int": case "bigint": case "smallint": case "tinyint": w.Write((byte)0x26); w.Write((byte)t.Uzunluk); break;
@@ -232,9 +256,16 @@ sealed class TdsYanit
     }
 
     /// <summary>Writes a value that is already of the type's .NET kind (see Degerler.Donustur).</summary>
-    public static void DegerYaz(BinaryWriter w, SqlTip t, object v)
+    public static void DegerYaz(BinaryWriter w, SqlTip t, object v, bool sabit = false)
     {
         bool bos = v == null || v is DBNull;
+        if (sabit)
+        {
+            var m = new MemoryStream();
+            DegerYaz(new BinaryWriter(m), t, bos ? 0 : v);
+            w.Write(m.ToArray(), 1, (int)m.Length - 1);
+            return;
+        }
         switch (t.Ad)
         {
             case "int": case "bigint": case "smallint": case "tinyint":

@@ -14,6 +14,7 @@ sealed class Yurutucu
     readonly Dictionary<string, (SqlTip Tip, object Deger)> _p;
     readonly byte _done;
     readonly HashSet<string> _doldurulacak = new(StringComparer.OrdinalIgnoreCase);
+    string _metin;
 
     public Yurutucu(Oturum o, TdsYanit y, Dictionary<string, (SqlTip, object)> parametreler, byte done)
     {
@@ -45,6 +46,7 @@ sealed class Yurutucu
     {
         var agac = new TSql160Parser(true).Parse(new StringReader(sql), out var hatalar);
         if (hatalar.Count > 0) throw new SqlHatasi(102, hatalar[0].Message);
+        _metin = sql;
         foreach (var parti in ((TSqlScript)agac).Batches)
             foreach (var d in parti.Statements) Deyim(d);
     }
@@ -81,7 +83,32 @@ sealed class Yurutucu
                 }
             case PredicateSetStatement ps:
                 if (ps.Options.HasFlag(SetOptions.FmtOnly)) _o.FmtOnly = ps.IsOn;
+                if (ps.Options.HasFlag(SetOptions.AnsiNulls)) _o.AnsiNulls = ps.IsOn;
+                if (ps.Options.HasFlag(SetOptions.QuotedIdentifier)) _o.QuotedIdentifier = ps.IsOn;
                 break;
+            case InsertStatement i:
+                SatirEkle(i.InsertSpecification);
+                break;
+            case UpdateStatement u when u.UpdateSpecification.FromClause == null:
+                {
+                    var c = new Ceviri(this);
+                    var k = new Kapsam();
+                    string tablo = c.Tablo(u.UpdateSpecification.Target, k);
+                    string sql = "UPDATE " + tablo + " SET " + string.Join(", ", u.UpdateSpecification.SetClauses.Select(x => x is AssignmentSetClause a && a.AssignmentKind == AssignmentKind.Equals
+                        ? Tirnak(a.Column.MultiPartIdentifier.Identifiers.Last().Value) + " = " + c.Ifade(a.NewValue, k, out _) : throw Ceviri.Desteklenmiyor(x)));
+                    if (u.UpdateSpecification.WhereClause != null) sql += " WHERE " + c.Kosul(u.UpdateSpecification.WhereClause.SearchCondition, k);
+                    Bitti(0xC5, CalistirSayi(sql));
+                    break;
+                }
+            case DeleteStatement dl when dl.DeleteSpecification.FromClause == null:
+                {
+                    var c = new Ceviri(this);
+                    var k = new Kapsam();
+                    string sql = "DELETE FROM " + c.Tablo(dl.DeleteSpecification.Target, k);
+                    if (dl.DeleteSpecification.WhereClause != null) sql += " WHERE " + c.Kosul(dl.DeleteSpecification.WhereClause.SearchCondition, k);
+                    Bitti(0xC4, CalistirSayi(sql));
+                    break;
+                }
             case SetOnOffStatement or SetRowCountStatement or SetTransactionIsolationLevelStatement:
                 break;
             case DeclareVariableStatement dv:
@@ -133,7 +160,81 @@ sealed class Yurutucu
         }
     }
 
-    bool DigerDeyim(TSqlStatement d) => false;
+    bool DigerDeyim(TSqlStatement d)
+    {
+        if (!new Tanim(this, _o, _metin).Calistir(d)) return false;
+        Bitti(0);
+        return true;
+    }
+
+    /// <summary>INSERT: each row is made whole here (identity, defaults), then stored with its values in their column types.</summary>
+    void SatirEkle(InsertSpecification spec)
+    {
+        var hedef = (NamedTableReference)spec.Target;
+        var (sqlite, kolonlar) = TabloCoz(hedef.SchemaObject);
+        var c = _o.Baglanti;
+        var id = Katalog.Skaler(c, "SELECT tsql_object_id(@p0)", string.Join(".", hedef.SchemaObject.Identifiers.Select(i => "[" + i.Value + "]")));
+        var kimlik = Sorgula(c, "SELECT name, seed_value, increment_value, last_value FROM \"sys.identity_columns\" WHERE object_id = @p0", id).FirstOrDefault();
+        var varsayilan = Sorgula(c, "SELECT c.name, d.definition FROM \"sys.default_constraints\" d JOIN \"sys.columns\" c ON c.object_id = d.parent_object_id AND c.column_id = d.parent_column_id WHERE d.parent_object_id = @p0", id)
+            .ToDictionary(x => (string)x[0], x => (string)x[1], StringComparer.OrdinalIgnoreCase);
+        var hesaplanan = Sorgula(c, "SELECT name FROM \"sys.columns\" WHERE object_id = @p0 AND is_computed = 1", id).Select(x => (string)x[0]).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var adlar = spec.Columns.Count > 0 ? spec.Columns.Select(x => x.MultiPartIdentifier.Identifiers.Last().Value).ToList()
+            : kolonlar.Where(k => !hesaplanan.Contains(k.Ad) && !k.Identity).Select(k => k.Ad).ToList();
+        var satirlar = new List<object[]>();
+        object bos = new();
+        if (spec.InsertSource is ValuesInsertSource v)
+            foreach (var satir in v.RowValues) satirlar.Add(satir.ColumnValues.Select(x => x is DefaultLiteral ? bos : Skaler(x, out _)).ToArray());
+        else if (spec.InsertSource is SelectInsertSource s)
+        {
+            string sql = new Ceviri(this).Sorgu(s.Select, null, out var kaynak);
+            using var k = Komut(sql);
+            using var r = k.ExecuteReader();
+            while (r.Read()) satirlar.Add(Enumerable.Range(0, kaynak.Count).Select(i => Degerler.Donustur(r.IsDBNull(i) ? null : r.GetValue(i), kaynak[i].Tip)).ToArray());
+        }
+        else throw Ceviri.Desteklenmiyor(spec.InsertSource);
+        long? son = kimlik == null ? null : kimlik[3] as long?;
+        foreach (var satir in satirlar)
+        {
+            var deger = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            for (int i = 0; i < adlar.Count; i++) if (satir[i] != bos) deger[adlar[i]] = satir[i];
+            foreach (var kol in kolonlar.Where(k => !deger.ContainsKey(k.Ad) && !hesaplanan.Contains(k.Ad)))
+            {
+                if (kol.Identity) deger[kol.Ad] = son = son == null ? (long)kimlik[1] : son + (long)kimlik[2];
+                else if (varsayilan.TryGetValue(kol.Ad, out var tanim))
+                    deger[kol.Ad] = Skaler(new TSql160Parser(true).ParseExpression(new StringReader(tanim), out _), out _);
+            }
+            if (kimlik != null && deger.TryGetValue((string)kimlik[0], out var kv) && kv != null)
+            {
+                long x = Convert.ToInt64(kv);
+                son = son == null || ((long)kimlik[2] > 0 ? x > son : x < son) ? x : son;
+            }
+            var dolu = kolonlar.Where(k => deger.ContainsKey(k.Ad)).ToList();
+            using var ek = new SqliteCommand("INSERT INTO " + sqlite + " (" + string.Join(", ", dolu.Select(k => Tirnak(k.Ad))) + ") VALUES (" + string.Join(", ", dolu.Select((_, i) => "@p" + i)) + ")", c);
+            for (int i = 0; i < dolu.Count; i++) ek.Parameters.AddWithValue("@p" + i, Degerler.Depola(Degerler.Donustur(deger[dolu[i].Ad], dolu[i].Tip), dolu[i].Tip));
+            ek.ExecuteNonQuery();
+        }
+        if (kimlik != null && satirlar.Count > 0)
+        {
+            Katalog.Skaler(c, "UPDATE \"sys.identity_columns\" SET last_value = @p0 WHERE object_id = @p1", son, id);
+            _o.SonKimlik = son;
+        }
+        Bitti(0xC3, satirlar.Count);
+    }
+
+    public static List<object[]> Sorgula(SqliteConnection c, string sql, params object[] p)
+    {
+        using var k = new SqliteCommand(sql, c);
+        for (int i = 0; i < p.Length; i++) k.Parameters.AddWithValue("@p" + i, p[i] ?? DBNull.Value);
+        using var r = k.ExecuteReader();
+        var l = new List<object[]>();
+        while (r.Read())
+        {
+            var s = new object[r.FieldCount];
+            r.GetValues(s);
+            l.Add(s.Select(x => x is DBNull ? null : x).ToArray());
+        }
+        return l;
+    }
 
     void Yurut(ExecutableEntity e)
     {
@@ -267,7 +368,18 @@ sealed class Yurutucu
         throw new SqlHatasi(208, "Invalid object name '" + (n.SchemaIdentifier == null ? ad : sema + "." + ad) + "'.");
     }
 
-    (string, List<Kolon>) VtTablosu(string sema, string ad) => (null, null);
+    /// <summary>A table or view of the current database, or one of its catalog views.</summary>
+    (string, List<Kolon>) VtTablosu(string sema, string ad)
+    {
+        var c = _o.Baglanti;
+        if (sema.Equals("sys", StringComparison.OrdinalIgnoreCase))
+            return Katalog.VtGorunumleri.TryGetValue(ad, out var g) ? (Tirnak("sys." + ad.ToLowerInvariant()), Katalog.Kolonlar(g.Kolonlar)) : (null, null);
+        var nesne = Sorgula(c, "SELECT o.object_id, s.name, o.name FROM \"sys.objects\" o JOIN \"sys.schemas\" s ON s.schema_id = o.schema_id WHERE s.name = @p0 AND o.name = @p1 AND o.type IN ('U', 'V')", sema, ad).FirstOrDefault();
+        if (nesne == null) return (null, null);
+        var kolonlar = Sorgula(c, "SELECT c.name, t.name, c.max_length, c.precision, c.scale, c.collation_name, c.is_nullable, c.is_identity FROM \"sys.columns\" c JOIN \"sys.types\" t ON t.user_type_id = c.system_type_id WHERE c.object_id = @p0 ORDER BY c.column_id", nesne[0])
+            .Select(x => new Kolon { Ad = (string)x[0], Tip = SqlTip.Katalogdan((string)x[1], Convert.ToInt32(x[2]), Convert.ToInt32(x[3]), Convert.ToInt32(x[4]), (string)x[5]), Null = (long)x[6] == 1, Identity = (long)x[7] == 1 }).ToList();
+        return (Tirnak(nesne[1] + "." + nesne[2]), kolonlar);
+    }
 
     public SqlTip DegiskenTipi(string ad)
     {
@@ -284,7 +396,7 @@ sealed class Yurutucu
             case "@@ROWCOUNT": t = SqlTip.Int; return _o.SonSatirSayisi.ToString();
             case "@@SERVERNAME": t = SqlTip.SysName; return Ceviri.Metin(Environment.MachineName);
             case "@@VERSION": t = SqlTip.Coz("nvarchar(300)"); return Ceviri.Metin("Microsoft SQL Server (" + Sunucu.Surum + ") - TalriVia stand-in, " + Sunucu.Edition);
-            case "@@IDENTITY": t = SqlTip.Coz("numeric(38,0)"); return "last_insert_rowid()";
+            case "@@IDENTITY": t = SqlTip.Coz("numeric(38,0)"); return _o.SonKimlik?.ToString() ?? "NULL";
         }
         throw new SqlHatasi(137, "Must declare the scalar variable \"" + ad + "\".");
     }
@@ -298,9 +410,14 @@ sealed class Yurutucu
         return t ?? SqlTip.Yap(u.Name.BaseIdentifier.Value.ToLowerInvariant(), u.Parameters.Select(p => p is MaxLiteral ? "max" : p.Value).ToArray());
     }
 
-    SqlTip KullaniciTipi(SchemaObjectName ad) => null;
+    SqlTip KullaniciTipi(SchemaObjectName ad)
+    {
+        var x = Sorgula(_o.Baglanti, "SELECT b.name, t.max_length, t.precision, t.scale, t.collation_name FROM \"sys.types\" t JOIN \"sys.types\" b ON b.user_type_id = t.system_type_id JOIN \"sys.schemas\" s ON s.schema_id = t.schema_id WHERE t.is_user_defined = 1 AND t.is_table_type = 0 AND t.name = @p0 AND s.name = @p1",
+            ad.BaseIdentifier.Value, ad.SchemaIdentifier?.Value ?? "dbo").FirstOrDefault();
+        return x == null ? null : SqlTip.Katalogdan((string)x[0], Convert.ToInt32(x[1]), Convert.ToInt32(x[2]), Convert.ToInt32(x[3]), (string)x[4]);
+    }
 
-    object Skaler(ScalarExpression e, out SqlTip t)
+    public object Skaler(ScalarExpression e, out SqlTip t)
     {
         string sql = new Ceviri(this).Ifade(e, new Kapsam(), out t);
         return Degerler.Donustur(Calistir1("SELECT " + sql), t);
@@ -311,8 +428,8 @@ sealed class Yurutucu
         var k = new SqliteCommand(sql, _o.Baglanti);
         foreach (var ad in _doldurulacak) Katalog.SunucuGorunumuDoldur(_o, ad);
         _doldurulacak.Clear();
-        foreach (var (ad, (_, deger)) in _p)
-            if (sql.Contains(ad, StringComparison.OrdinalIgnoreCase)) k.Parameters.AddWithValue(ad, Degerler.Depola(deger));
+        foreach (var (ad, (tip, deger)) in _p)
+            if (sql.Contains(ad, StringComparison.OrdinalIgnoreCase)) k.Parameters.AddWithValue(ad, Degerler.Depola(deger, tip));
         return k;
     }
 
@@ -400,10 +517,10 @@ static class Degerler
     };
 
     /// <summary>A .NET value in the form SQLite keeps it: dates as sortable text, GUIDs as text.</summary>
-    public static object Depola(object v) => v switch
+    public static object Depola(object v, SqlTip t) => v switch
     {
         null => DBNull.Value,
-        DateTime d => d.TimeOfDay == TimeSpan.Zero && d.Kind == DateTimeKind.Unspecified ? d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : d.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture),
+        DateTime d => d.ToString(t?.Ad == "date" ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture),
         DateTimeOffset o => o.ToString("yyyy-MM-dd HH:mm:ss.fffffff zzz", CultureInfo.InvariantCulture),
         TimeSpan ts => ts.ToString("hh\\:mm\\:ss\\.fffffff", CultureInfo.InvariantCulture),
         Guid g => g.ToString().ToUpperInvariant(),
