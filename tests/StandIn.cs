@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
@@ -56,6 +57,17 @@ namespace TalriVia.SqlYonetici.Tests
             foreach (var parti in Regex.Split(metin, @"^GO\r?$", RegexOptions.Multiline))
                 if (parti.Trim().Length > 0) ds = SqlIslemleri.Sorgula(b, ad, parti, m => { }, out _);
             sonBatch?.Invoke(ds);
+        }
+
+        /// <summary>Every row of the sample's tables and its view, as text, to compare two databases.</summary>
+        public string Icerik(string vt)
+        {
+            var ds = SqlIslemleri.Sorgula(Baglanti(), vt, "SELECT * FROM dbo.Musteri ORDER BY Id; SELECT * FROM satis.Siparis ORDER BY Id; SELECT * FROM satis.MusteriToplam ORDER BY Ad", m => { }, out _);
+            var sb = new System.Text.StringBuilder();
+            foreach (DataTable t in ds.Tables)
+                foreach (DataRow r in t.Rows)
+                    sb.AppendLine(string.Join("|", r.ItemArray.Select(x => x is byte[] b ? BitConverter.ToString(b) : Convert.ToString(x, System.Globalization.CultureInfo.InvariantCulture))));
+            return sb.ToString();
         }
 
         public void Dispose()

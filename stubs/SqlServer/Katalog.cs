@@ -55,7 +55,7 @@ static class Katalog
         ("char", 175, 8000, 0, 0), ("timestamp", 189, 8, 0, 0), ("nvarchar", 231, 8000, 0, 0), ("nchar", 239, 8000, 0, 0), ("xml", 241, -1, 0, 0)
     };
 
-    public static List<Kolon> Kolonlar(string tanim) => tanim.Split(',').Select(p =>
+    public static List<Kolon> Kolonlar(string tanim) => System.Text.RegularExpressions.Regex.Split(tanim, @",(?![^(]*\))").Select(p =>
     {
         var s = p.Trim();
         int i = s.IndexOf(' ');

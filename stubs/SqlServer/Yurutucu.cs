@@ -36,6 +36,7 @@ sealed class Yurutucu
         catch (SqlHatasi h) { _y.Mesaj(true, h.No, 1, h.Sinif, h.Message, Environment.MachineName); }
         catch (Exception e)
         {
+            Console.Error.WriteLine(e);
             _y.Mesaj(true, 50000, 1, 16, e.Message, Environment.MachineName);
         }
         if (_done == 0xFD) _y.Bitti((ushort)(_y.HataVar ? 0x02 : 0), 0, 0);
@@ -150,6 +151,20 @@ sealed class Yurutucu
                 VtDegistir(a);
                 Bitti(0);
                 break;
+            case BackupDatabaseStatement bd:
+                Yedek.Al(this, _o, _y, bd);
+                Bitti(0);
+                break;
+            case RestoreStatement rs when rs.Kind == RestoreStatementKind.Database:
+                Yedek.Yukle(this, _o, _y, rs);
+                Bitti(0);
+                break;
+            case RestoreStatement rs when rs.Kind is RestoreStatementKind.HeaderOnly or RestoreStatementKind.FileListOnly:
+                {
+                    var (kolonlar, satirlar) = Yedek.Bilgi(this, rs);
+                    Gonder(kolonlar, satirlar);
+                    break;
+                }
             case KillStatement k:
                 Kill(Convert.ToInt32(Skaler(k.Parameter, out _)));
                 Bitti(0);
@@ -460,6 +475,11 @@ sealed class Yurutucu
                 satirlar.Add(s);
             }
         }
+        Gonder(kolonlar, satirlar);
+    }
+
+    void Gonder(List<Kolon> kolonlar, List<object[]> satirlar)
+    {
         _y.Kolonlar(kolonlar);
         foreach (var s in satirlar) _y.Satir(kolonlar, s);
         Bitti(0xC1, satirlar.Count);
