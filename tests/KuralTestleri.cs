@@ -42,19 +42,18 @@ namespace TalriVia.SqlYonetici.Tests
         }
 
         [Fact]
-        public void PakVeriOkuyucuSatirsizVeSatirliGirdi()
+        public void PakVeriOkuyucuKolonsuzVeSatirliGirdi()
         {
-            // An entry as VeriYaz writes it: marker, columns, rows led by 1, end byte 0.
+            // An entry as VeriYaz writes it: marker, columns, rows led by 1, end byte 0; with no
+            // columns, only the end byte.
             var ms = new MemoryStream();
             using (var w = new BinaryWriter(ms, Encoding.UTF8, true))
             {
-                w.Write(0x31445041); w.Write(2); w.Write("Id"); w.Write("Ad");
-                w.Write((byte)0);
+                w.Write(0x31445041); w.Write(0); w.Write((byte)0);
             }
             using (var r = new PakVeriOkuyucu(new MemoryStream(ms.ToArray())))
             {
-                Assert.Equal(2, r.FieldCount);
-                Assert.Equal("Ad", r.GetName(1));
+                Assert.Equal(0, r.FieldCount);
                 Assert.False(r.Read());
             }
 

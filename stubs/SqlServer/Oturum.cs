@@ -210,9 +210,9 @@ sealed class Oturum
             long n = is_(r.BaseStream, y);
             y.Bitti(0x10, 0xC3, n);
         }
-        catch (SqlHatasi h)
+        catch (Exception e)
         {
-            y.Mesaj(true, h.No, 1, h.Sinif, h.Message, Environment.MachineName);
+            y.Mesaj(true, (e as SqlHatasi)?.No ?? 4815, 1, 16, e.Message, Environment.MachineName);
             y.Bitti(0x02, 0, 0);
         }
     }

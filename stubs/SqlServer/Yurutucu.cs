@@ -45,6 +45,18 @@ sealed class Yurutucu
 
     void Parti(string sql)
     {
+        // INSERT BULK is the client's own statement (ScriptDom does not take its options): the
+        // rows follow in a bulk-load message.
+        var toplu = System.Text.RegularExpressions.Regex.Match(sql, @"^\s*insert\s+bulk\s+(.+?)\s*\(", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        if (toplu.Success)
+        {
+            var (sema, ad) = Katalog.AdCoz(toplu.Groups[1].Value);
+            var (sqlite, kolonlar) = TabloCoz(sema, ad, true);
+            _o.BekleyenToplu = (akis, yanit) => TopluYukle(akis, sqlite, sema + "." + ad, kolonlar);
+            Bitti(0);
+            return;
+        }
+        if (Environment.GetEnvironmentVariable("STANDIN_IZ") != null) Console.Error.WriteLine("SQL> " + sql);
         var agac = new TSql160Parser(true).Parse(new StringReader(sql), out var hatalar);
         if (hatalar.Count > 0) throw new SqlHatasi(102, hatalar[0].Message);
         _metin = sql;
@@ -236,6 +248,46 @@ sealed class Yurutucu
         Bitti(0xC3, satirlar.Count);
     }
 
+    /// <summary>The rows of a bulk-load message (COLMETADATA, ROW…, DONE), stored as sent, identity values included.</summary>
+    long TopluYukle(Stream akis, string sqlite, string tablo, List<Kolon> kolonlar)
+    {
+        var r = new BinaryReader(akis, System.Text.Encoding.Unicode);
+        if (r.ReadByte() != 0x81) throw new SqlHatasi(4804, "While reading current row from host, a premature end-of-message was encountered.");
+        var gelen = new List<(string Ad, SqlTip Tip)>();
+        for (int i = r.ReadUInt16(); i > 0; i--)
+        {
+            r.ReadUInt32();
+            r.ReadUInt16();
+            var t = TdsOkur.TipOku(r);
+            gelen.Add((TdsOkur.BVarchar(r), t));
+        }
+        var hedef = gelen.Select(g => kolonlar.FirstOrDefault(k => string.Equals(k.Ad, g.Ad, StringComparison.OrdinalIgnoreCase))
+            ?? throw new SqlHatasi(207, "Invalid column name '" + g.Ad + "'.")).ToList();
+        var c = _o.Baglanti;
+        long n = 0;
+        long? enBuyuk = null;
+        var kimlik = hedef.FirstOrDefault(k => k.Identity);
+        using (var tx = c.BeginTransaction())
+        {
+            while (r.ReadByte() == 0xD1)
+            {
+                using var ek = new SqliteCommand("INSERT INTO " + sqlite + " (" + string.Join(", ", hedef.Select(k => Tirnak(k.Ad))) + ") VALUES (" + string.Join(", ", hedef.Select((_, i) => "@p" + i)) + ")", c, tx);
+                for (int i = 0; i < gelen.Count; i++)
+                {
+                    object v = Degerler.Donustur(TdsOkur.DegerOku(r, gelen[i].Tip), hedef[i].Tip);
+                    if (hedef[i] == kimlik && v != null) enBuyuk = Math.Max(enBuyuk ?? long.MinValue, Convert.ToInt64(v));
+                    ek.Parameters.AddWithValue("@p" + i, Degerler.Depola(v, hedef[i].Tip));
+                }
+                ek.ExecuteNonQuery();
+                n++;
+            }
+            tx.Commit();
+        }
+        if (enBuyuk != null)
+            Katalog.Skaler(c, "UPDATE \"sys.identity_columns\" SET last_value = max(coalesce(last_value, @p0), @p0) WHERE object_id = tsql_object_id(@p1)", enBuyuk, tablo);
+        return n;
+    }
+
     public static List<object[]> Sorgula(SqliteConnection c, string sql, params object[] p)
     {
         using var k = new SqliteCommand(sql, c);
@@ -289,7 +341,16 @@ sealed class Yurutucu
         catch (SqlHatasi h) { _y.Mesaj(true, h.No, 1, h.Sinif, h.Message, Environment.MachineName); }
     }
 
-    bool DigerYordam(string ad, List<(string Ad, SqlTip Tip, object Deger)> parametreler) => false;
+    bool DigerYordam(string ad, List<(string Ad, SqlTip Tip, object Deger)> parametreler)
+    {
+        if (ad != "sp_tablecollations_100") return false;
+        // SqlBulkCopy asks it for the collation of each column of the target, in column order.
+        var (sema, tablo) = Katalog.AdCoz(Convert.ToString(parametreler[0].Deger));
+        var (_, kolonlar) = TabloCoz(sema, tablo, true);
+        Gonder(Katalog.Kolonlar("colid int, name sysname, tds_collation_100 binary(5), collation_name sysname"),
+            kolonlar.Select((k, i) => new object[] { i + 1, k.Ad, k.Tip.Metin ? k.Tip.CollationBaytlari : null, k.Tip.Metin ? k.Tip.Collation ?? _o.Vt.Collation : null }).ToList());
+        return true;
+    }
 
     // ---------- databases ----------
 
@@ -369,9 +430,10 @@ sealed class Yurutucu
     // ---------- queries ----------
 
     /// <summary>Resolves a table or view name to its SQLite name and its typed columns.</summary>
-    public (string, List<Kolon>) TabloCoz(SchemaObjectName n)
+    public (string, List<Kolon>) TabloCoz(SchemaObjectName n) => TabloCoz(n.SchemaIdentifier?.Value ?? "dbo", n.BaseIdentifier.Value, n.SchemaIdentifier != null);
+
+    (string, List<Kolon>) TabloCoz(string sema, string ad, bool semali)
     {
-        string sema = n.SchemaIdentifier?.Value ?? "dbo", ad = n.BaseIdentifier.Value;
         if (sema.Equals("sys", StringComparison.OrdinalIgnoreCase) && Katalog.SunucuGorunumleri.TryGetValue(ad, out var tanim))
         {
             string tam = "sys." + ad.ToLowerInvariant();
@@ -380,7 +442,7 @@ sealed class Yurutucu
         }
         var vtTablo = VtTablosu(sema, ad);
         if (vtTablo.Item1 != null) return vtTablo;
-        throw new SqlHatasi(208, "Invalid object name '" + (n.SchemaIdentifier == null ? ad : sema + "." + ad) + "'.");
+        throw new SqlHatasi(208, "Invalid object name '" + (semali ? sema + "." + ad : ad) + "'.");
     }
 
     /// <summary>A table or view of the current database, or one of its catalog views.</summary>
