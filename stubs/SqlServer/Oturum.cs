@@ -57,6 +57,9 @@ sealed class Oturum
 
     public void Kes()
     {
+        // Leaves the session list at once, so the database counts as free before the session's
+        // own thread has ended.
+        _s.OturumCikar(this);
         try { _tcp.Close(); } catch { }
     }
 
@@ -85,9 +88,8 @@ sealed class Oturum
                 _a.Gonder(4, y.Baytlar());
             }
         }
-        catch (IOException) { }
-        catch (ObjectDisposedException) { }
-        catch (SocketException) { }
+        catch (Exception e) when (e is IOException or ObjectDisposedException or SocketException) { }
+        catch (Exception e) { Console.Error.WriteLine(e); }
         finally
         {
             _s.OturumCikar(this);

@@ -56,7 +56,6 @@ sealed class Yurutucu
             Bitti(0);
             return;
         }
-        if (Environment.GetEnvironmentVariable("STANDIN_IZ") != null) Console.Error.WriteLine("SQL> " + sql);
         var agac = new TSql160Parser(true).Parse(new StringReader(sql), out var hatalar);
         if (hatalar.Count > 0) throw new SqlHatasi(102, hatalar[0].Message);
         _metin = sql;
@@ -322,7 +321,8 @@ sealed class Yurutucu
     {
         try
         {
-            object P(string n, int i) => (parametreler.FirstOrDefault(x => string.Equals(x.Ad, n, StringComparison.OrdinalIgnoreCase)).Deger) ?? (parametreler.Count > i && parametreler[i].Ad.StartsWith("@" + i) ? parametreler[i].Deger : null);
+            // Parameters come by name (RPC) or by position (EXEC).
+            object P(string n, int i) => parametreler.FirstOrDefault(x => string.Equals(x.Ad, n, StringComparison.OrdinalIgnoreCase)).Deger ?? (i < parametreler.Count ? parametreler[i].Deger : null);
             switch (ad)
             {
                 case "sp_detach_db":
@@ -333,23 +333,20 @@ sealed class Yurutucu
                         _s.Ayir(vt);
                         break;
                     }
+                case "sp_tablecollations_100":
+                    {
+                        // SqlBulkCopy asks it for the collation of each column of the target, in column order.
+                        var (sema, tablo) = Katalog.AdCoz(Convert.ToString(P("@object", 0)));
+                        var (_, kolonlar) = TabloCoz(sema, tablo, true);
+                        Gonder(Katalog.Kolonlar("colid int, name sysname, tds_collation_100 binary(5), collation_name sysname"),
+                            kolonlar.Select((k, i) => new object[] { i + 1, k.Ad, k.Tip.Metin ? k.Tip.CollationBaytlari : null, k.Tip.Metin ? k.Tip.Collation ?? _o.Vt.Collation : null }).ToList());
+                        break;
+                    }
                 default:
-                    if (!DigerYordam(ad, parametreler)) throw new SqlHatasi(2812, "Could not find stored procedure '" + ad + "'.");
-                    break;
+                    throw new SqlHatasi(2812, "Could not find stored procedure '" + ad + "'.");
             }
         }
-        catch (SqlHatasi h) { _y.Mesaj(true, h.No, 1, h.Sinif, h.Message, Environment.MachineName); }
-    }
-
-    bool DigerYordam(string ad, List<(string Ad, SqlTip Tip, object Deger)> parametreler)
-    {
-        if (ad != "sp_tablecollations_100") return false;
-        // SqlBulkCopy asks it for the collation of each column of the target, in column order.
-        var (sema, tablo) = Katalog.AdCoz(Convert.ToString(parametreler[0].Deger));
-        var (_, kolonlar) = TabloCoz(sema, tablo, true);
-        Gonder(Katalog.Kolonlar("colid int, name sysname, tds_collation_100 binary(5), collation_name sysname"),
-            kolonlar.Select((k, i) => new object[] { i + 1, k.Ad, k.Tip.Metin ? k.Tip.CollationBaytlari : null, k.Tip.Metin ? k.Tip.Collation ?? _o.Vt.Collation : null }).ToList());
-        return true;
+        catch (Exception e) { _y.Mesaj(true, (e as SqlHatasi)?.No ?? 50000, 1, (e as SqlHatasi)?.Sinif ?? 16, e.Message, Environment.MachineName); }
     }
 
     // ---------- databases ----------
