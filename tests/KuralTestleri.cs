@@ -16,6 +16,15 @@ namespace TalriVia.SqlYonetici.Tests
         }
 
         [Fact]
+        public void DahaYeniSunucununYedegiDogalYuklenmez()
+        {
+            // The check runs before any connection, and points to the portable backup.
+            var ex = Assert.Throws<Exception>(() => SqlIslemleri.YedekYukle(new Baglanti { Sunucu = "yok" }, new SunucuBilgi { Surum = "15.0.2000.5", VtSurumu = 904 },
+                "x.bak", new YedekBasligi { VtSurumu = 957 }, "Hedef", false, m => { }));
+            Assert.Contains("Taşınabilir Yedek", ex.Message);
+        }
+
+        [Fact]
         public void SunucuYerelMi()
         {
             foreach (var s in new[] { "", ".", "(local)", "localhost", "127.0.0.1", @".\SQLEXPRESS", "LOCALHOST,1433", Environment.MachineName })

@@ -29,7 +29,11 @@ namespace TalriVia.SqlYonetici.Tests
             Assert.Equal(0, Komut.Calistir(_s.Arg("bak-yukle", dosya, "Bak1Geri")));
             Assert.Equal(_s.Icerik("Bak1"), _s.Icerik("Bak1Geri"));
             Assert.Equal(new[] { Path.Combine(_s.Klasor, "Bak1Geri.mdf"), Path.Combine(_s.Klasor, "Bak1Geri_log.ldf") }, SqlIslemleri.VtDosyalari(_s.Baglanti(), "Bak1Geri"));
-            Assert.Equal(0, Komut.Calistir(_s.Arg("bak-al", "Bak1Geri", Path.Combine(_s.Klasor, "Bak1Geri.bak"))));
+
+            // A file already on this disk counts as taken: the next free name is chosen.
+            File.WriteAllText(Path.Combine(_s.Klasor, "Bak1Ucu.mdf"), "");
+            Assert.Equal(0, Komut.Calistir(_s.Arg("bak-yukle", dosya, "Bak1Ucu")));
+            Assert.Equal(Path.Combine(_s.Klasor, "Bak1Ucu_2.mdf"), SqlIslemleri.VtDosyalari(_s.Baglanti(), "Bak1Ucu")[0]);
         }
 
         [Fact]

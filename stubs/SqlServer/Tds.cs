@@ -28,7 +28,6 @@ sealed class SqlTip
     public bool Tamsayi => Ad is "int" or "bigint" or "smallint" or "tinyint";
     public bool Ondalik => Ad is "decimal" or "numeric";
     public bool Kayan => Ad is "float" or "real";
-    public bool Sayisal => Tamsayi || Ondalik || Kayan || Ad == "bit";
     public bool Tarihsel => Ad is "date" or "time" or "datetime" or "datetime2" or "datetimeoffset";
 
     /// <summary>Parses a declaration such as nvarchar(100), decimal(18,2), datetime2(3) or varbinary(max).</summary>
