@@ -369,7 +369,6 @@ static class Ondalik
 static class TdsOkur
 {
     public static string BVarchar(BinaryReader r) => Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
-    public static string UsVarchar(BinaryReader r) => Encoding.Unicode.GetString(r.ReadBytes(r.ReadUInt16() * 2));
 
     public static SqlTip TipOku(BinaryReader r)
     {
@@ -388,26 +387,13 @@ static class TdsOkur
             case 0x6D: return SqlTip.Coz(r.ReadByte() == 4 ? "real" : "float");
             case 0x3D: return Sabit("datetime");
             case 0x6F: { int n = r.ReadByte(); return n == 4 ? new SqlTip { Ad = "datetime", Uzunluk = 4 } : SqlTip.Coz("datetime"); }
-            case 0x3C: return new SqlTip { Ad = "money", Uzunluk = 8, Sabit = true };
-            case 0x7A: return new SqlTip { Ad = "money", Uzunluk = 4, Sabit = true };
-            case 0x6E: return new SqlTip { Ad = "money", Uzunluk = r.ReadByte(), Hassasiyet = 19, Olcek = 4 };
-            case 0x6A: case 0x6C: case 0x37: case 0x3F:
+            case 0x6A: case 0x6C:
                 { r.ReadByte(); byte h = r.ReadByte(), o = r.ReadByte(); return SqlTip.Coz((id == 0x6C ? "numeric(" : "decimal(") + h + "," + o + ")"); }
             case 0x28: return SqlTip.Coz("date");
             case 0x29: return SqlTip.Coz("time(" + r.ReadByte() + ")");
             case 0x2A: return SqlTip.Coz("datetime2(" + r.ReadByte() + ")");
             case 0x2B: return SqlTip.Coz("datetimeoffset(" + r.ReadByte() + ")");
             case 0x24: r.ReadByte(); return SqlTip.Coz("uniqueidentifier");
-            case 0x1F: return new SqlTip { Ad = "null" };
-            case 0x23: case 0x63: case 0x22:
-                {
-                    r.ReadInt32();
-                    if (id != 0x22) r.ReadBytes(5);
-                    int parca = r.ReadByte();
-                    for (int i = 0; i < parca; i++) UsVarchar(r);
-                    return new SqlTip { Ad = id == 0x23 ? "text" : id == 0x63 ? "ntext" : "image", Uzunluk = -1 };
-                }
-            case 0xF1: { if (r.ReadByte() != 0) { BVarchar(r); BVarchar(r); UsVarchar(r); } return SqlTip.NVarCharMax; }
             default:
                 {
                     string ad = id switch { 0xE7 => "nvarchar", 0xEF => "nchar", 0xA7 => "varchar", 0xAF => "char", 0xAD => "binary", 0xA5 => "varbinary", _ => throw new InvalidDataException("TDS tipi desteklenmiyor: 0x" + id.ToString("X2")) };
@@ -421,18 +407,6 @@ static class TdsOkur
 
     public static object DegerOku(BinaryReader r, SqlTip t)
     {
-        switch (t.Ad)
-        {
-            case "null": return null;
-            case "text": case "ntext": case "image":
-                {
-                    int n = r.ReadByte();
-                    if (n == 0) return null;
-                    r.ReadBytes(n); r.ReadBytes(8);
-                    var b = r.ReadBytes(r.ReadInt32());
-                    return t.Ad == "image" ? b : t.Ad == "ntext" ? Encoding.Unicode.GetString(b) : Encoding.Latin1.GetString(b);
-                }
-        }
         if (t.Uzunluk < 0 || t.Metin || t.Ikili)
         {
             byte[] b;
@@ -460,7 +434,6 @@ static class TdsOkur
                 return u == 1 ? r.ReadByte() : u == 2 ? r.ReadInt16() : u == 4 ? r.ReadInt32() : (object)r.ReadInt64();
             case "bit": return r.ReadByte() != 0;
             case "real": case "float": return u == 4 ? r.ReadSingle() : r.ReadDouble();
-            case "money": return u == 4 ? r.ReadInt32() / 10000m : (((long)r.ReadInt32() << 32) | r.ReadUInt32()) / 10000m;
             case "decimal": case "numeric":
                 {
                     bool arti = r.ReadByte() == 1;
