@@ -55,6 +55,8 @@ static class Katalog
         ("char", 175, 8000, 0, 0), ("timestamp", 189, 8, 0, 0), ("nvarchar", 231, 8000, 0, 0), ("nchar", 239, 8000, 0, 0), ("xml", 241, -1, 0, 0)
     };
 
+    public static int SistemTipId(string ad) => SistemTipleri.First(x => x.Ad == ad).Id;
+
     public static List<Kolon> Kolonlar(string tanim) => System.Text.RegularExpressions.Regex.Split(tanim, @",(?![^(]*\))").Select(p =>
     {
         var s = p.Trim();

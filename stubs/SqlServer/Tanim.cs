@@ -91,7 +91,7 @@ sealed class Tanim
                     long ust = Secenek(SequenceOptionKind.MaxValue, tip.Ad switch { "int" => int.MaxValue, "smallint" => short.MaxValue, "tinyint" => 255, _ => long.MaxValue });
                     long bas = Secenek(SequenceOptionKind.Start, alt);
                     int id = YeniNesne(q.Name.BaseIdentifier.Value, sema, 0, "SO", "SEQUENCE_OBJECT");
-                    Ekle("sequences", ("name", q.Name.BaseIdentifier.Value), ("object_id", id), ("schema_id", sema), ("type", "SO"), ("user_type_id", Katalog.SistemTipleri.First(x => x.Ad == tip.Ad).Id),
+                    Ekle("sequences", ("name", q.Name.BaseIdentifier.Value), ("object_id", id), ("schema_id", sema), ("type", "SO"), ("user_type_id", Katalog.SistemTipId(tip.Ad)),
                         ("start_value", bas), ("increment", Secenek(SequenceOptionKind.Increment, 1)), ("minimum_value", alt), ("maximum_value", ust),
                         ("is_cycling", q.SequenceOptions.Any(x => x.OptionKind == SequenceOptionKind.Cycle && !x.NoValue) ? 1 : 0), ("current_value", bas));
                     return true;
@@ -174,7 +174,7 @@ sealed class Tanim
     void Tip(SchemaObjectName n, SqlTip t, bool bos, bool tablo, int nesne)
     {
         int id = Math.Max(257, Convert.ToInt32(Skaler("SELECT max(user_type_id) + 1 FROM \"sys.types\"")));
-        Ekle("types", ("name", n.BaseIdentifier.Value), ("system_type_id", tablo ? 243 : Katalog.SistemTipleri.First(x => x.Ad == t.Ad).Id), ("user_type_id", id),
+        Ekle("types", ("name", n.BaseIdentifier.Value), ("system_type_id", tablo ? 243 : Katalog.SistemTipId(t.Ad)), ("user_type_id", id),
             ("schema_id", SemaId(n.SchemaIdentifier?.Value)), ("max_length", tablo ? -1 : t.Uzunluk), ("precision", t?.Hassasiyet ?? 0), ("scale", t?.Olcek ?? 0),
             ("collation_name", t != null && t.Metin ? _o.Vt.Collation : null), ("is_nullable", bos ? 1 : 0), ("is_user_defined", 1), ("is_assembly_type", 0),
             ("is_table_type", tablo ? 1 : 0), ("type_table_object_id", tablo ? nesne : null));
@@ -187,8 +187,8 @@ sealed class Tanim
 
     void Kolon(int tablo, int no, string ad, SqlTip t, (int UserTypeId, string Collation)? kullanici, bool bos, bool identity, bool hesaplanan, bool rowguid)
     {
-        Ekle("columns", ("object_id", tablo), ("name", ad), ("column_id", no), ("system_type_id", Katalog.SistemTipleri.First(x => x.Ad == t.Ad).Id),
-            ("user_type_id", kullanici?.UserTypeId ?? Katalog.SistemTipleri.First(x => x.Ad == t.Ad).Id), ("max_length", t.Uzunluk), ("precision", t.Hassasiyet), ("scale", t.Olcek),
+        Ekle("columns", ("object_id", tablo), ("name", ad), ("column_id", no), ("system_type_id", Katalog.SistemTipId(t.Ad)),
+            ("user_type_id", kullanici?.UserTypeId ?? Katalog.SistemTipId(t.Ad)), ("max_length", t.Uzunluk), ("precision", t.Hassasiyet), ("scale", t.Olcek),
             ("collation_name", t.Metin ? t.Collation ?? kullanici?.Collation ?? _o.Vt.Collation : null), ("is_nullable", bos ? 1 : 0), ("is_rowguidcol", rowguid ? 1 : 0),
             ("is_identity", identity ? 1 : 0), ("is_computed", hesaplanan ? 1 : 0));
     }
@@ -305,15 +305,7 @@ sealed class Tanim
         }
     }
 
-    List<int> Sutunlar(string sql, params object[] p)
-    {
-        using var k = new SqliteCommand(sql, _c);
-        for (int i = 0; i < p.Length; i++) k.Parameters.AddWithValue("@p" + i, p[i]);
-        using var r = k.ExecuteReader();
-        var l = new List<int>();
-        while (r.Read()) l.Add(r.GetInt32(0));
-        return l;
-    }
+    List<int> Sutunlar(string sql, params object[] p) => Yurutucu.Sorgula(_c, sql, p).Select(x => Convert.ToInt32(x[0])).ToList();
 
     int Indeks(int tablo, string ad, bool kume, bool benzersiz, bool pk, bool uq, List<(string Ad, bool Azalan)> anahtarlar, List<string> dahil, string filtre)
     {
@@ -336,9 +328,8 @@ sealed class Tanim
         altlar.Add(id);
         foreach (var x in altlar)
         {
-            foreach (var t in new[] { "objects", "columns", "identity_columns", "computed_columns", "key_constraints", "default_constraints", "check_constraints", "foreign_keys", "sql_modules", "triggers" })
+            foreach (var t in new[] { "objects", "columns", "identity_columns", "computed_columns", "key_constraints", "default_constraints", "check_constraints", "foreign_keys", "sql_modules", "triggers", "indexes", "index_columns" })
                 Skaler("DELETE FROM \"sys." + t + "\" WHERE object_id = @p0", x);
-            foreach (var t in new[] { "indexes", "index_columns" }) Skaler("DELETE FROM \"sys." + t + "\" WHERE object_id = @p0", x);
             Skaler("DELETE FROM \"sys.foreign_key_columns\" WHERE constraint_object_id = @p0", x);
         }
     }

@@ -61,9 +61,8 @@ static class Yedek
             VeritabaniAdi = vt.Ad, SunucuAdi = Environment.MachineName, Baslangic = DateTime.Now, Uyumluluk = vt.Uyumluluk, Collation = vt.Collation, Kurtarma = vt.Kurtarma,
             Ad = b.Options.Where(x => x.OptionKind == BackupOptionKind.Name).Select(x => Convert.ToString(y.Skaler(x.Value, out _))).FirstOrDefault(),
             Sikistirilmis = b.Options.Any(x => x.OptionKind == BackupOptionKind.Compression), KopyaYedek = b.Options.Any(x => x.OptionKind == BackupOptionKind.CopyOnly),
-            Olusturma = vt.Olusturma, Dosyalar = vt.Dosyalar, Boyutlar = vt.Dosyalar.Select(f => new FileInfo(f.Fiziksel).Length).ToList()
+            Olusturma = vt.Olusturma, Dosyalar = vt.Dosyalar, Boyutlar = vt.Dosyalar.Select(f => new FileInfo(f.Fiziksel).Length).ToList(), Bitis = DateTime.Now
         };
-        baslik.Bitis = DateTime.Now;
         long hepsi = baslik.Boyutlar.Sum(), yapilan = 0;
         try
         {
