@@ -363,6 +363,9 @@ namespace TalriVia.SqlYonetici
         {
             // Connecting is not allowed while an operation runs against the current connection.
             if (_iptal != null) return;
+            // The attempt holds _iptal like an operation, so a second Bağlan or Enter can't rewrite
+            // the settings that this attempt's worker reads, nor finish after it.
+            _iptal = new CancellationTokenSource();
             _b.Sunucu = _cmbSunucu.Text.Trim();
             _b.WindowsKimlik = _rbWin.Checked;
             _b.Kullanici = _txtKullanici.Text.Trim();
@@ -388,6 +391,8 @@ namespace TalriVia.SqlYonetici
                 Log("Bağlantı hatası: " + ex.Message);
                 MessageBox.Show(this, ex.Message, "Bağlanamadı", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
+            _iptal.Dispose();
+            _iptal = null;
             DugmeleriGuncelle();
         }
 
@@ -619,10 +624,18 @@ namespace TalriVia.SqlYonetici
             string sql = _txtSorgu.SelectionLength > 0 ? _txtSorgu.SelectedText : _txtSorgu.Text;
             if (string.IsNullOrWhiteSpace(sql)) return;
 
+            // The old pages are disposed with their grids and text boxes; Clear alone only detaches
+            // them.
+            var eskiler = _sonuclar.TabPages.Cast<TabPage>().ToList();
             _sonuclar.TabPages.Clear();
+            foreach (TabPage p in eskiler) p.Dispose();
             var mesajlar = new List<string>();
             var sw = Stopwatch.StartNew();
             UseWaitCursor = true;
+            // The query holds _iptal while it runs, so a second F5 or another operation waits for
+            // it instead of running beside it and mixing its result tabs in.
+            _iptal = new CancellationTokenSource();
+            DugmeleriGuncelle();
             try
             {
                 int etkilenen = 0;
@@ -676,6 +689,9 @@ namespace TalriVia.SqlYonetici
             finally
             {
                 UseWaitCursor = false;
+                _iptal.Dispose();
+                _iptal = null;
+                DugmeleriGuncelle();
             }
         }
 

@@ -242,17 +242,28 @@ ORDER BY tt.name, c.column_id"))
                   .Append(" AS TABLE (").Append(string.Join(", ", tt.Item3)).AppendLine(")").AppendLine("GO");
             }
 
+            // current_value is the last value issued, or the start value while none is. Only
+            // last_used_value (SQL Server 2017 and later) tells the two apart; on older servers a
+            // current_value past start_value shows that one was issued.
+            string verilen = int.Parse(_c.ServerVersion.Split('.')[0]) >= 14 ? "q.last_used_value" : "NULLIF(q.current_value, q.start_value)";
             using (var r = Oku(@"
-SELECT SCHEMA_NAME(q.schema_id), q.name, TYPE_NAME(q.user_type_id), q.current_value, q.increment, q.minimum_value, q.maximum_value, q.is_cycling
+SELECT SCHEMA_NAME(q.schema_id), q.name, TYPE_NAME(q.user_type_id), q.current_value, q.increment, q.minimum_value, q.maximum_value, q.is_cycling, " + verilen + @"
 FROM sys.sequences q ORDER BY q.name"))
             {
                 while (r.Read())
                 {
-                    // START WITH takes current_value, not the sequence's original start value.
-                    // Invariant culture keeps numbers free of locale formatting.
+                    // START WITH takes the value the sequence would issue next, so the recreated
+                    // one repeats none that is in use. Past a bound a cycling sequence goes on from
+                    // the other bound; an exhausted one keeps current_value, as START WITH must lie
+                    // within them. Invariant culture keeps numbers free of locale formatting.
+                    decimal simdi = Convert.ToDecimal(r.GetValue(3)), artis = Convert.ToDecimal(r.GetValue(4));
+                    decimal alt = Convert.ToDecimal(r.GetValue(5)), ust = Convert.ToDecimal(r.GetValue(6));
+                    decimal sonraki = r.IsDBNull(8) ? simdi : simdi + artis;
+                    if (sonraki < alt || sonraki > ust)
+                        sonraki = !r.GetBoolean(7) ? simdi : artis > 0 ? alt : ust;
                     sb.Append("CREATE SEQUENCE ").Append(Q(r.GetString(0))).Append('.').Append(Q(r.GetString(1)))
                       .Append(" AS ").Append(r.GetString(2))
-                      .Append(" START WITH ").Append(Convert.ToString(r.GetValue(3), CultureInfo.InvariantCulture))
+                      .Append(" START WITH ").Append(sonraki.ToString(CultureInfo.InvariantCulture))
                       .Append(" INCREMENT BY ").Append(Convert.ToString(r.GetValue(4), CultureInfo.InvariantCulture))
                       .Append(" MINVALUE ").Append(Convert.ToString(r.GetValue(5), CultureInfo.InvariantCulture))
                       .Append(" MAXVALUE ").Append(Convert.ToString(r.GetValue(6), CultureInfo.InvariantCulture))

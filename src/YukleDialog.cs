@@ -83,6 +83,13 @@ namespace TalriVia.SqlYonetici
 
             _cmbHedef.TextChanged += (s, e) => HedefKontrol();
             _chkUzerine.CheckedChanged += (s, e) => HedefKontrol();
+            // Editing the path drops the header of the file read before, so Yükle waits until the
+            // new file is read on leaving the box.
+            _txtDosya.TextChanged += (s, e) =>
+            {
+                Ek = null;
+                HedefKontrol();
+            };
             // Re-reads only when no header is held yet, so tabbing out of the box after a
             // successful read does not run the reader a second time.
             _txtDosya.Leave += (s, e) =>

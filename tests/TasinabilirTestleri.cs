@@ -24,6 +24,8 @@ namespace TalriVia.SqlYonetici.Tests
         {
             _s.OrnekVt("Pak1");
             SqlIslemleri.Sorgula(_s.Baglanti(), "Pak1", "CREATE TABLE dbo.Bos (Id int NOT NULL)", m => { }, out _);
+            // The sequence has issued its start value: the restored one must go on after it.
+            SqlIslemleri.Sorgula(_s.Baglanti(), "Pak1", "SELECT NEXT VALUE FOR satis.FaturaNo", m => { }, out _);
             string pak = Path.Combine(_s.Klasor, "Pak1.sqlpak");
             Assert.Equal(0, Komut.Calistir(_s.Arg("pak-al", "Pak1", pak)));
 
@@ -44,6 +46,7 @@ namespace TalriVia.SqlYonetici.Tests
             string pak2 = Path.Combine(_s.Klasor, "Pak1Geri.sqlpak");
             Assert.Equal(0, Komut.Calistir(_s.Arg("pak-al", "Pak1Geri", pak2)));
             Assert.Equal(Sema(pak), Sema(pak2));
+            Assert.Equal(1001, SqlIslemleri.Sorgula(_s.Baglanti(), "Pak1Geri", "SELECT NEXT VALUE FOR satis.FaturaNo", m => { }, out _).Tables[0].Rows[0][0]);
         }
 
         [Fact]

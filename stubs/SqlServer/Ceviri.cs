@@ -318,6 +318,8 @@ sealed class Ceviri
                     case ParameterlessCallType.CurrentTimestamp: t = SqlTip.Coz("datetime"); return "tsql_simdi('datetime')";
                     default: t = SqlTip.SysName; return pc.ParameterlessCallType == ParameterlessCallType.SystemUser ? "'sa'" : "'dbo'";
                 }
+            case NextValueForExpression nv:
+                return _y.SiradakiDeger(nv.SequenceName, out t);
             case FunctionCall f:
                 return Islev(f, k, out t);
         }

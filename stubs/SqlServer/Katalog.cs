@@ -38,7 +38,7 @@ static class Katalog
         ["foreign_key_columns"] = ("constraint_object_id int, constraint_column_id int, parent_object_id int, parent_column_id int, referenced_object_id int, referenced_column_id int", null),
         ["sql_modules"] = ("object_id int, definition nvarchar(max), uses_ansi_nulls bit, uses_quoted_identifier bit", null),
         ["triggers"] = ("name sysname, object_id int, parent_id int, type char(2), is_disabled bit", null),
-        ["sequences"] = ("name sysname, object_id int, schema_id int, type char(2), user_type_id int, start_value bigint, increment bigint, minimum_value bigint, maximum_value bigint, is_cycling bit, current_value bigint", null),
+        ["sequences"] = ("name sysname, object_id int, schema_id int, type char(2), user_type_id int, start_value bigint, increment bigint, minimum_value bigint, maximum_value bigint, is_cycling bit, current_value bigint, last_used_value bigint", null),
     };
 
     const string Nesne = "name sysname, object_id int, principal_id int, schema_id int, parent_object_id int, type char(2), type_desc nvarchar(60), create_date datetime, modify_date datetime, is_ms_shipped bit";
@@ -184,6 +184,17 @@ static class Katalog
         c.CreateFunction("tsql_schema_name", (long? id) => (string)Skaler(c, "SELECT name FROM \"sys.schemas\" WHERE schema_id = @p0", id ?? 1));
         c.CreateFunction("tsql_schema_id", (string ad) => Skaler(c, "SELECT schema_id FROM \"sys.schemas\" WHERE name = @p0", ad ?? "dbo"));
         c.CreateFunction("tsql_type_name", (long? id) => (string)Skaler(c, "SELECT name FROM \"sys.types\" WHERE user_type_id = @p0", id));
+        // NEXT VALUE FOR: the value after the last one issued (at first the start value), or past a
+        // bound the other bound of a cycling sequence; sys.sequences keeps it as issued.
+        c.CreateFunction("tsql_next_value", (long id) =>
+        {
+            var q = Yurutucu.Sorgula(c, "SELECT current_value, last_used_value, increment, minimum_value, maximum_value, is_cycling FROM \"sys.sequences\" WHERE object_id = @p0", id)[0];
+            long artis = (long)q[2], deger = q[1] == null ? (long)q[0] : (long)q[0] + artis;
+            if (deger < (long)q[3] || deger > (long)q[4])
+                deger = (long)q[5] == 1 ? (artis > 0 ? (long)q[3] : (long)q[4]) : throw new SqlHatasi(11728, "The sequence object has reached its minimum or maximum value. Restart the sequence object to allow new values to be generated.");
+            Skaler(c, "UPDATE \"sys.sequences\" SET current_value = @p0, last_used_value = @p0 WHERE object_id = @p1", deger, id);
+            return deger;
+        }, false);
         c.CreateFunction("tsql_newid", () => Guid.NewGuid().ToString().ToUpperInvariant(), false);
         c.CreateFunction("tsql_simdi", (string tur) => tur switch
         {

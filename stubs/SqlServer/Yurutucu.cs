@@ -455,6 +455,16 @@ sealed class Yurutucu
         return (Tirnak(nesne[1] + "." + nesne[2]), kolonlar);
     }
 
+    /// <summary>NEXT VALUE FOR a sequence of the current database: called for each row, typed as the sequence.</summary>
+    public string SiradakiDeger(SchemaObjectName n, out SqlTip t)
+    {
+        string ad = (n.SchemaIdentifier?.Value ?? "dbo") + "." + n.BaseIdentifier.Value;
+        var q = Sorgula(_o.Baglanti, "SELECT q.object_id, t.name FROM \"sys.sequences\" q JOIN \"sys.types\" t ON t.user_type_id = q.user_type_id WHERE q.object_id = tsql_object_id(@p0)", ad).FirstOrDefault()
+            ?? throw new SqlHatasi(208, "Invalid object name '" + ad + "'.");
+        t = SqlTip.Coz((string)q[1]);
+        return "tsql_next_value(" + q[0] + ")";
+    }
+
     public SqlTip DegiskenTipi(string ad)
     {
         if (_p.TryGetValue(ad, out var p)) return p.Tip ?? Degerler.Tipi(p.Deger);
