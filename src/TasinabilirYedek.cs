@@ -211,32 +211,32 @@ namespace TalriVia.SqlYonetici
         }
 
         /// <summary>
-        /// Reads one value written by DegerYaz. The case numbers are the T* tag constants, and an
-        /// unknown tag stops reading the stream instead of skipping it.
+        /// Reads one value written by DegerYaz. An unknown tag stops reading the stream instead of
+        /// skipping it.
         /// </summary>
         internal static object DegerOku(BinaryReader r)
         {
             byte etiket = r.ReadByte();
             switch (etiket)
             {
-                case 0: return DBNull.Value;
-                case 1: return r.ReadString();
-                case 2: return r.ReadInt32();
-                case 3: return r.ReadInt64();
-                case 4: return r.ReadInt16();
-                case 5: return r.ReadByte();
-                case 6: return r.ReadBoolean();
-                case 7: return new decimal(new[] { r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32() });
-                case 8: return r.ReadDouble();
-                case 9: return r.ReadSingle();
-                case 10: return new DateTime(r.ReadInt64());
-                case 11: { long tk = r.ReadInt64(); short off = r.ReadInt16(); return new DateTimeOffset(tk, TimeSpan.FromMinutes(off)); }
-                case 12: return new TimeSpan(r.ReadInt64());
-                case 13: return new Guid(r.ReadBytes(16));
+                case TNull: return DBNull.Value;
+                case TString: return r.ReadString();
+                case TInt32: return r.ReadInt32();
+                case TInt64: return r.ReadInt64();
+                case TInt16: return r.ReadInt16();
+                case TByte: return r.ReadByte();
+                case TBool: return r.ReadBoolean();
+                case TDecimal: return new decimal(new[] { r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32() });
+                case TDouble: return r.ReadDouble();
+                case TSingle: return r.ReadSingle();
+                case TDateTime: return new DateTime(r.ReadInt64());
+                case TDateTimeOffset: { long tk = r.ReadInt64(); short off = r.ReadInt16(); return new DateTimeOffset(tk, TimeSpan.FromMinutes(off)); }
+                case TTimeSpan: return new TimeSpan(r.ReadInt64());
+                case TGuid: return new Guid(r.ReadBytes(16));
                 // A byte array comes with an int length before the bytes, which are read in one
                 // call.
-                case 14: { int len = r.ReadInt32(); return r.ReadBytes(len); }
-                case 15: return r.ReadChar();
+                case TBytes: { int len = r.ReadInt32(); return r.ReadBytes(len); }
+                case TChar: return r.ReadChar();
                 default: throw new InvalidDataException("Bilinmeyen veri etiketi: " + etiket.ToString());
             }
         }
