@@ -325,7 +325,7 @@ namespace TalriVia.SqlYonetici
             {
                 // The token passed to Task.Run only prevents the work from starting. After that,
                 // is_ itself must watch the token to stop.
-                await Task.Run(delegate { is_(new Action<string>(Log), token); }, token);
+                await Task.Run(delegate { is_(Log, token); }, token);
                 // The bar is forced to 100 on success, because the work may not report its own
                 // final percentage.
                 Yuzde(100);

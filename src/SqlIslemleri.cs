@@ -171,7 +171,7 @@ ORDER BY d.name", c))
                     // KILL takes no parameter, so the id is concatenated. It is a smallint read
                     // from the server, so the text is always a number. A failure is logged and the
                     // loop goes on, and only successful kills are counted.
-                    Calistir(c, "KILL " + o.Item1, null);
+                    Calistir(c, "KILL " + o.Item1);
                     sayi++;
                     if (log != null) log("  Oturum " + o.Item1 + " kesildi: " + o.Item2);
                 }
@@ -279,7 +279,7 @@ ORDER BY d.name", c))
             object ham = r.GetValue(ord);
             // Conversion uses the invariant culture, so the result does not depend on the
             // machine's locale.
-            return ham is T ? (T)ham : (T)Convert.ChangeType(ham, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+            return ham is T ? (T)ham : (T)Convert.ChangeType(ham, typeof(T), CultureInfo.InvariantCulture);
         }
 
         // ---------- yedekten yükle ----------

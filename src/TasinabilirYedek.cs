@@ -60,7 +60,7 @@ namespace TalriVia.SqlYonetici
                 man.AppendLine("Collation=" + Skaler(c, "SELECT CAST(DATABASEPROPERTYEX(DB_NAME(),'Collation') AS nvarchar(200))"));
                 man.AppendLine("Uyumluluk=" + Skaler(c, "SELECT CAST(compatibility_level AS nvarchar(10)) FROM sys.databases WHERE name = DB_NAME()"));
                 man.AppendLine("Kurtarma=" + Skaler(c, "SELECT recovery_model_desc FROM sys.databases WHERE name = DB_NAME()"));
-                man.AppendLine("TabloSayisi=" + semalar.Tablolar.Count.ToString());
+                man.AppendLine("TabloSayisi=" + semalar.Tablolar.Count);
 
                 MetinYaz(zip, "schema/01_schemas.sql", semalar.Semalar());
                 MetinYaz(zip, "schema/02_types.sql", semalar.TiplerVeSekanslar());
@@ -83,13 +83,13 @@ namespace TalriVia.SqlYonetici
                     using (Stream s = zip.CreateEntry(dosyaAdi, CompressionLevel.Optimal).Open())
                         satir = VeriYaz(c, t, s, log, iptal);
                     toplam += satir;
-                    man.AppendLine("Tablo=" + dosyaAdi + "|" + t.Sema + "|" + t.Ad + "|" + satir.ToString());
+                    man.AppendLine("Tablo=" + dosyaAdi + "|" + t.Sema + "|" + t.Ad + "|" + satir);
                     log("  " + t.Sema + "." + t.Ad + ": " + satir.ToString("N0") + " satır");
                 }
                 // The manifest is written last, because its Tablo lines need the row counts of
                 // every table.
                 MetinYaz(zip, Manifest, man.ToString());
-                log("Taşınabilir yedek tamamlandı: " + semalar.Tablolar.Count.ToString() + " tablo, " + toplam.ToString("N0") + " satır → " + dosya);
+                log("Taşınabilir yedek tamamlandı: " + semalar.Tablolar.Count + " tablo, " + toplam.ToString("N0") + " satır → " + dosya);
             }
             // This runs after the using block has closed the zip, so the file length includes the
             // finished archive.
@@ -237,7 +237,7 @@ namespace TalriVia.SqlYonetici
                 // call.
                 case TBytes: { int len = r.ReadInt32(); return r.ReadBytes(len); }
                 case TChar: return r.ReadChar();
-                default: throw new InvalidDataException("Bilinmeyen veri etiketi: " + etiket.ToString());
+                default: throw new InvalidDataException("Bilinmeyen veri etiketi: " + etiket);
             }
         }
 
@@ -298,25 +298,25 @@ namespace TalriVia.SqlYonetici
                     SqlIslemleri.BaglantilariKes(m, hedefVt, log);
                     // Switching to single user can fail; it is not needed for the DROP to be
                     // tried.
-                    try { SqlIslemleri.Calistir(m, "ALTER DATABASE " + Q(hedefVt) + " SET SINGLE_USER WITH ROLLBACK IMMEDIATE", null, 0); } catch { }
-                    SqlIslemleri.Calistir(m, "DROP DATABASE " + Q(hedefVt), null, 0);
+                    try { SqlIslemleri.Calistir(m, "ALTER DATABASE " + Q(hedefVt) + " SET SINGLE_USER WITH ROLLBACK IMMEDIATE"); } catch { }
+                    SqlIslemleri.Calistir(m, "DROP DATABASE " + Q(hedefVt));
                 }
                 log("Veritabanı oluşturuluyor: " + hedefVt + (string.IsNullOrEmpty(bilgi.Collation) ? "" : " (" + bilgi.Collation + ")"));
                 try
                 {
-                    SqlIslemleri.Calistir(m, "CREATE DATABASE " + Q(hedefVt) + (string.IsNullOrEmpty(bilgi.Collation) ? "" : " COLLATE " + bilgi.Collation), null, 0);
+                    SqlIslemleri.Calistir(m, "CREATE DATABASE " + Q(hedefVt) + (string.IsNullOrEmpty(bilgi.Collation) ? "" : " COLLATE " + bilgi.Collation));
                 }
                 catch (SqlException ex)
                 {
                     log("  Collation ile oluşturulamadı (" + ex.Message.Trim() + "); sunucu varsayılanıyla deneniyor.");
-                    SqlIslemleri.Calistir(m, "CREATE DATABASE " + Q(hedefVt), null, 0);
+                    SqlIslemleri.Calistir(m, "CREATE DATABASE " + Q(hedefVt));
                 }
                 // The database stays in SIMPLE recovery during the bulk load; the recovery model
                 // from the manifest is set at the end.
                 SqlIslemleri.Calistir(m, "ALTER DATABASE " + Q(hedefVt) + " SET RECOVERY SIMPLE");
                 if (bilgi.Uyumluluk > 0)
-                    try { SqlIslemleri.Calistir(m, "ALTER DATABASE " + Q(hedefVt) + " SET COMPATIBILITY_LEVEL = " + bilgi.Uyumluluk.ToString()); }
-                    catch (SqlException) { log("  Uyumluluk seviyesi " + bilgi.Uyumluluk.ToString() + " bu sunucuda yok; sunucu varsayılanı kullanılıyor."); }
+                    try { SqlIslemleri.Calistir(m, "ALTER DATABASE " + Q(hedefVt) + " SET COMPATIBILITY_LEVEL = " + bilgi.Uyumluluk); }
+                    catch (SqlException) { log("  Uyumluluk seviyesi " + bilgi.Uyumluluk + " bu sunucuda yok; sunucu varsayılanı kullanılıyor."); }
             }
 
             using (var zip = ZipFile.OpenRead(dosya))
@@ -327,11 +327,11 @@ namespace TalriVia.SqlYonetici
                 {
                     log("Şema: " + sd.Substring(sd.IndexOf('_') + 1));
                     int hata = BetikCalistir(c, BetikOku(zip, sd), log, true);
-                    if (hata > 0) throw new Exception(sd + " betiğinde " + hata.ToString() + " hata; yükleme durduruldu (günlüğe bakın).");
+                    if (hata > 0) throw new Exception(sd + " betiğinde " + hata + " hata; yükleme durduruldu (günlüğe bakın).");
                 }
                 // 2) Veri — sıraya göre, SqlBulkCopy ile
                 long toplam = Math.Max(1, bilgi.ToplamSatir), kopyalanan = 0;
-                log("Veri yükleniyor: " + bilgi.Tablolar.Count.ToString() + " tablo, " + bilgi.ToplamSatir.ToString("N0") + " satır");
+                log("Veri yükleniyor: " + bilgi.Tablolar.Count + " tablo, " + bilgi.ToplamSatir.ToString("N0") + " satır");
                 foreach (var t in bilgi.Tablolar)
                 {
                     iptal.ThrowIfCancellationRequested();
