@@ -146,9 +146,9 @@ namespace TalriVia.SqlYonetici
                             }
 
                             // Progress is redrawn only when it enters a new block of ten percent.
-                            // Starting at -1 makes the first report print, since -1/10 is 0 and
-                            // the first value below ten also gives 0 only if it differs; for
-                            // example 0, 5, 12 prints 0 and 12.
+                            // Integer division truncates toward zero, so -1/10 is 0 like any value
+                            // below ten and that first block is not drawn; for example 0, 5, 12
+                            // prints only 12.
                             int son = -1;
                             TasinabilirYedek.Yukle(
                                 b, Path.GetFullPath(P(1)), P(2), uzerine, gunlukKomut,

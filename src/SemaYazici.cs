@@ -289,7 +289,7 @@ FROM sys.sequences q ORDER BY q.name"))
             var kisitlar = new Dictionary<string, Tuple<TabloBilgi, string, string, List<string>>>();
             // sira keeps the query order, because the dictionary's own order is not relied on.
             var sira = new List<string>();
-            // kc.type DESC puts each table's PK before its UQ constraints. key_ordinal > 0 drops
+            // kc.type DESC puts each table's UQ constraints before its PK. key_ordinal > 0 drops
             // included columns.
             using (var r = Oku(@"
 SELECT kc.parent_object_id, kc.name, kc.type, i.type, c.name, ic.is_descending_key

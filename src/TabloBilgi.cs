@@ -7,10 +7,10 @@ namespace TalriVia.SqlYonetici
         public string Ad;
         public string Tip;          // tip ailesi (char, nvarchar, decimal, …)
         /// <summary>
-        /// Tip holds only the type family, for example decimal, while this field holds the full
-        /// declaration, for example decimal(18,2).
+        /// The schema of the column's type, for example sys or dbo; TipMetni writes a user type
+        /// as this schema and Tip.
         /// </summary>
-        public string TipSemasi;    // tam tip ifadesi (nvarchar(100), decimal(18,2), …)
+        public string TipSemasi;    // tipin şeması (sys, dbo, …)
         public string Collation;
         public string HesaplamaTanimi;
         public short MaxUzunluk;
