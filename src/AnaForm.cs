@@ -207,12 +207,12 @@ namespace TalriVia.SqlYonetici
             alt.Controls.Add(_log);
             alt.Controls.Add(durum);
 
-            var ust2 = new Panel { Dock = DockStyle.Fill, Padding = new Padding(6, 4, 6, 0) };
-            ust2.Controls.Add(_sekmeler);
+            var orta = new Panel { Dock = DockStyle.Fill, Padding = new Padding(6, 4, 6, 0) };
+            orta.Controls.Add(_sekmeler);
 
             // The order is Fill, then Bottom, then Top. The top strip and the bottom log panel are
             // docked first, and the tabs fill the space between them.
-            Controls.Add(ust2);
+            Controls.Add(orta);
             Controls.Add(alt);
             Controls.Add(ust);
             DugmeleriGuncelle();
